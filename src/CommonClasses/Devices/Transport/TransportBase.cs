@@ -1,0 +1,87 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace CommonClasses.Devices.Transport
+{
+    /// <summary>
+    /// Shared base for all channels, so that callers can switch between serial and TCP through
+    /// ITransport.
+    /// </summary>
+    abstract class TransportBase : ITransport
+    {
+        public abstract object Object { get; }
+
+        public abstract bool IsConnected { get; }
+
+        public abstract int InBufferBytesCount { get; }
+
+        public abstract int OutBufferBytesCount { get; }
+
+        public abstract Exception Exception { get; }
+
+        public abstract void Dispose();
+
+        public abstract void ClearException();
+
+        public abstract void DiscardInBuffer();
+
+        public abstract void DiscardOutBuffer();
+
+        public abstract void ClearStream();
+
+        public abstract string GetConnectionPath();
+
+        public abstract bool Open();
+
+        public abstract bool Close();
+
+        public abstract int Read(byte[] buffer,int offset, int count);
+
+        public abstract bool TryRead(byte[] buffer, int offset, int count, out int bytesRead);
+
+        public abstract byte[] Read(int length);
+
+        public abstract void Write(byte[] buffer, int offset, int count);
+
+        public abstract void Write(byte[] buffer);
+
+        public abstract Task<int?> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
+
+        public abstract Task<int?> WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
+
+    }
+
+    /// <summary>
+    /// Common channel contract. Open and Close report failure by return value plus the Exception
+    /// property, while reads and writes throw. The async calls return null when cancelled.
+    /// </summary>
+    interface ITransport : IDisposable
+    {
+         bool IsConnected { get; }
+        int InBufferBytesCount { get; }
+        int OutBufferBytesCount { get; }
+        Exception Exception { get; }
+        bool Open();
+        bool Close();
+        int Read(byte[] buffer, int offset, int count);
+        /// <summary>
+        /// The 4096 default only applies when called through this interface, because the base class
+        /// declares no default.
+        /// </summary>
+        byte[] Read(int length = 4096);
+        bool TryRead(byte[] buffer, int offset, int count, out int bytesRead);
+        Task<int?> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
+
+        void Write(byte[] buffer, int offset, int count);
+        void Write(byte[] buffer);
+
+        Task<int?> WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
+        void ClearException();
+        void DiscardInBuffer();
+        void DiscardOutBuffer();
+        void ClearStream();
+        object Object { get; }
+        string GetConnectionPath();
+    }
+}

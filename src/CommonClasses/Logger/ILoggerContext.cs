@@ -1,0 +1,7 @@
+namespace CommonClasses.Logger
+{
+    /// <summary>
+    /// Supplies the file name a logger context writes to.
+    /// </summary>
+    internal interface ILoggerContext { string LogFileName { get; } }
+}

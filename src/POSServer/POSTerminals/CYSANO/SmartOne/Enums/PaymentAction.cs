@@ -1,0 +1,135 @@
+using System.ComponentModel;
+using System.Runtime.Serialization;
+
+namespace POSServer.POSTerminals.CYSANO.SmartOne.Enums
+{
+    /// <summary>
+    /// Operations a SmartOne terminal request can name. The EnumMember values are the wire names,
+    /// so renaming a member does not change the protocol text, but changing a Value string does.
+    /// </summary>
+    internal enum PaymentAction
+    {
+        /// <summary>
+        /// Numeric values mirror the SSI Action enum one for one; keep both lists in the same order
+        /// and numbering if either gains a member.
+        /// </summary>
+        [EnumMember(Value = @"Purchase")]
+        [Description(@"Оплата/Продаж")]
+        Purchase = 0,
+
+        [EnumMember(Value = @"Void")]
+        [Description(@"Скасування операції")]
+        Void = 1,
+
+        [EnumMember(Value = @"Refund")]
+        [Description(@"Повне або часткове повернення")]
+        Refund = 2,
+
+        [EnumMember(Value = @"CashBack")]
+        [Description(@"Оплата/продаж з видачею готівки")]
+        CashBack = 3,
+
+        [EnumMember(Value = @"Preauthorization")]
+        [Description(@"Предавторизація")]
+        Preauthorization = 4,
+
+        [EnumMember(Value = @"SalePreauth")]
+        [Description(@"Завершення предавторизації")]
+        SalePreauth = 5,
+
+        [EnumMember(Value = @"VoidPreauth")]
+        [Description(@"Скасування предавторизації")]
+        VoidPreauth = 6,
+
+        [EnumMember(Value = @"Cash")]
+        [Description(@"Видача готівки")]
+        Cash = 7,
+
+        [EnumMember(Value = @"Deposit")]
+        [Description(@"Поповнення рахунку")]
+        Deposit = 8,
+
+        [EnumMember(Value = @"Balance")]
+        [Description(@"Запит балансу")]
+        Balance = 9,
+
+        [EnumMember(Value = @"Echo")]
+        [Description(@"Перевірка зв’язку з процесинговим центром еквайрингової інституції")]
+        Echo = 10,
+
+        [EnumMember(Value = @"ZReport")]
+        [Description(@"Z звіт")]
+        ZReport = 11,
+
+        [EnumMember(Value = @"XReport")]
+        [Description(@"X звіт")]
+        XReport = 12,
+
+        [EnumMember(Value = @"GetStatus")]
+        [Description(@"Поточний статус термінала")]
+        GetStatus = 13,
+
+        /// <summary>
+        /// Only stops an operation that has not yet reached PIN entry or card reading, per its
+        /// description; later stages are not covered.
+        /// </summary>
+        [EnumMember(Value = @"Interrupt")]
+        [Description(@"Переривання поточної операції (до вводу PIN коду або до зчитування платіжного засобу)")]
+        Interrupt = 14,
+
+        /// <summary>
+        /// Used to recover the outcome when the response to a payment was lost.
+        /// </summary>
+        [EnumMember(Value = @"GetLastResult")]
+        [Description(@"Отримати результат останньої транзакції")]
+        GetLastResult = 15,
+
+        [EnumMember(Value = @"GetLastReceipt")]
+        [Description(@"Отримати чек останньої транзакції")]
+        GetLastReceipt = 16,
+
+        [EnumMember(Value = @"PingDevice")]
+        [Description(@"Перевірка зв’язку з терміналом")]
+        PingDevice = 17,
+
+        [EnumMember(Value = @"RestartPaymentApp")]
+        [Description(@"Перезапуск платіжного застосунку")]
+        RestartPaymentApp = 18,
+
+        [EnumMember(Value = @"GetLastReport")]
+        [Description(@"Отримати результати підсумків останнього X-звіта чи звірки")]
+        GetLastReport = 19,
+
+        [EnumMember(Value = @"GetMerchantList")]
+        [Description(@"Перелік всіх merchantID на терміналі")]
+        GetMerchantList = 20,
+
+        [EnumMember(Value = @"GetLastReportReceipt")]
+        [Description(@"Копія останнього Z звіту")]
+        GetLastReportReceipt = 21,
+
+        [EnumMember(Value = @"PrintXml")]
+        [Description(@"Друк довільного файла в xml-форматі")]
+        PrintXml = 22,
+
+        /// <summary>
+        /// The PDF is fetched from a link, so the terminal itself needs network access to that
+        /// location.
+        /// </summary>
+        [EnumMember(Value = @"PrintPdfUrl")]
+        [Description(@"Друк довільного змісту файла у Pdf-форматі який розташований за вказаним лінком")]
+        PrintPdfUrl = 23,
+
+        [EnumMember(Value = @"GetTerminalInfo")]
+        [Description(@"Отримання інформації щодо термінала та по встановленому програмному забезпеченню на терміналі")]
+        GetTerminalInfo = 24,
+
+        /// <summary>
+        /// Looks up a result by the caller's external identifier rather than by "last", so it still
+        /// works after other operations have run.
+        /// </summary>
+        [EnumMember(Value = @"GetResultByUid")]
+        [Description(@"Отримати результат операції по зовнішньому ідентифікатору")]
+        GetResultByUid = 25
+    }
+}
