@@ -78,7 +78,7 @@ namespace POSServer
                 options.Filters.Add<ValidationFilterAttribute>(int.MinValue);
             })
                 .SetCompatibilityVersion(CompatibilityVersion.Version_2_2)
-                .AddJsonOptions(options =>
+                .AddNewtonsoftJson(options =>
                 {
                     // Enums are written as camel-cased strings rather than numbers, which matches
                     // the string lists the schema filters publish.

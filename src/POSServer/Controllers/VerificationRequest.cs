@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Internal;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Filters;
@@ -13,9 +12,7 @@ using System.Text;
 
 using CommonClasses;
 using CommonClasses.ClassesExtension;
-using POSServer.Services;
 
-using static POSServer.Extentions.Extention;
 
 namespace POSServer.Controllers
 {
@@ -28,7 +25,7 @@ namespace POSServer.Controllers
     /// </summary>
     internal static string getBodyRequest(this HttpContext httpContext)
     {
-      httpContext.Request.EnableRewind();
+      httpContext.Request.EnableBuffering();
 
       httpContext.Request.Body.Position = 0;
       using (StreamReader stream = new StreamReader(httpContext.Request.Body, Encoding.UTF8, false, 1024, true))

@@ -133,6 +133,13 @@ public enum TerminalStatuses
     HostUnreachable = 1002,
 
     /// <summary>
+    /// Ошибка записи в лог-файл
+    /// </summary>
+    [Description("Error writing to log file")]
+    [LocalizedDescription(Language.Uk, "Error writing to log file", "Помилка запису у файл журналу.")]
+    ErrorWrittingToLogFile = 1003,
+
+    /// <summary>
     /// Запрос не найден
     /// </summary>
     [Description("Request not found")]

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using CommonClasses;
+using CommonClasses.AppEnvironment;
+using CommonClasses.Consts;
+using CommonClasses.Logger;
+using Microsoft.AspNetCore;
+using Microsoft.AspNetCore.Hosting;
+using Newtonsoft.Json;
+using Serilog;
+
+namespace POSServer
+{
+    /// <summary>
+    /// Server settings read from server.json beside the binary.
+    /// </summary>
+    internal class ServerConfig
+    {
+        /// <summary>
+        /// Port on which terminals that dial in are accepted.
+        /// </summary>
+        public uint TcpSocketPort { get; set; } = 5050;
+
+        /// <summary>
+        /// Days the drivers keep their log files.
+        /// </summary>
+        public uint limitDaysLogs { get; set; } = 30;
+    }
+
+    /// <summary>
+    /// Application paths and settings by key.
+    /// </summary>
+    internal class AppSettings
+    {
+        public Dictionary<TypeConst, string> ConstsEnv { get; } = new Dictionary<TypeConst, string>();
+    }
+
+    internal class Program
+    {
+        public static string applicationPath = AppContext.BaseDirectory;
+        public static AppSettings settings = new AppSettings();
+        public static ServerConfig POSConfig = new ServerConfig();
+
+        public static void Main(string[] args)
+        {
+            if (!Initialize(args))
+                return;
+
+            IWebHost host = BuildWebHost(args);
+            if (AppEnvironment.Get<AppLaunchOptions>().IsService)
+                host.RunAsCustomService();
+            else
+                host.Run();
+        }
+
+        /// <summary>
+        /// Applies the launch options, the log and the settings; false when the program has nothing more to do (--help).
+        /// </summary>
+        internal static bool Initialize(string[] args)
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            Log.Logger = new LoggerConfiguration()
+                .Enrich.With<ConnectionIdEnricher>()
+                .WriteTo.Console(outputTemplate: "{Timestamp:HH:mm:ss} [{Level:u3}] {ConnectionId}{Message:lj}{NewLine}{Exception}")
+                .WriteTo.File(Path.Combine(LogPathResolver.GetCategoryPathByDate(), "server_.log"), rollingInterval: RollingInterval.Day, shared: true,
+                    outputTemplate: "{Timestamp:HH:mm:ss.fff} [{Level:u3}] {ConnectionId}{Message:lj}{NewLine}{Exception}")
+                .CreateLogger();
+
+            new AppEnvironmentBuilder().Register<AppInfo>().Register<AppLaunchOptions>().Build(args);
+            AppLaunchOptions options = AppEnvironment.Get<AppLaunchOptions>();
+            if (options.isPrintHelp)
+            {
+                System.Console.WriteLine(AppEnvironment.GenerateHelp());
+                return false;
+            }
+            if (options.IsService)
+                Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+
+            settings.ConstsEnv[TypeConst.pathApp] = applicationPath;
+            string fileConfig = Path.Combine(applicationPath, "server.json");
+            if (File.Exists(fileConfig))
+                POSConfig = JsonConvert.DeserializeObject<ServerConfig>(File.ReadAllText(fileConfig)) ?? new ServerConfig();
+            return true;
+        }
+
+        /// <summary>
+        /// The web host; the URL comes from --urls or ASPNETCORE_URLS.
+        /// </summary>
+        internal static IWebHost BuildWebHost(string[] args)
+        {
+            // The launch flags take no value: they are kept from the host's command-line settings, which would read the next argument as their value.
+            var flags = typeof(AppLaunchOptions).GetProperties()
+                .Select(p => p.GetCustomAttribute<ArgAttribute.ArgKeyAttribute>())
+                .Where(k => k != null && !k.HasValue)
+                .Select(k => k.Name);
+            string[] hostArgs = args.Where(a => !flags.Contains(a, StringComparer.OrdinalIgnoreCase)).ToArray();
+
+            return WebHost.CreateDefaultBuilder(hostArgs)
+                .UseStartup<Startup>()
+                .Build();
+        }
+    }
+}
