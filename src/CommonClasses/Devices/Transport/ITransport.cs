@@ -72,7 +72,7 @@ namespace CommonClasses.Devices.Transport
 		/// many bytes arrived.
 		/// </summary>
 		bool TryRead(byte[] buffer, int offset, int count, out int bytesRead);
-		byte[] Read(int length);
+		byte[] Read(int length = 4096);
 
 		void Write(byte[] buffer, int offset, int count);
 		void Write(byte[] buffer);

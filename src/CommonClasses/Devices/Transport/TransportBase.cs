@@ -51,37 +51,4 @@ namespace CommonClasses.Devices.Transport
         public abstract Task<int?> WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
 
     }
-
-    /// <summary>
-    /// Common channel contract. Open and Close report failure by return value plus the Exception
-    /// property, while reads and writes throw. The async calls return null when cancelled.
-    /// </summary>
-    interface ITransport : IDisposable
-    {
-         bool IsConnected { get; }
-        int InBufferBytesCount { get; }
-        int OutBufferBytesCount { get; }
-        Exception Exception { get; }
-        bool Open();
-        bool Close();
-        int Read(byte[] buffer, int offset, int count);
-        /// <summary>
-        /// The 4096 default only applies when called through this interface, because the base class
-        /// declares no default.
-        /// </summary>
-        byte[] Read(int length = 4096);
-        bool TryRead(byte[] buffer, int offset, int count, out int bytesRead);
-        Task<int?> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
-
-        void Write(byte[] buffer, int offset, int count);
-        void Write(byte[] buffer);
-
-        Task<int?> WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken);
-        void ClearException();
-        void DiscardInBuffer();
-        void DiscardOutBuffer();
-        void ClearStream();
-        object Object { get; }
-        string GetConnectionPath();
-    }
 }
