@@ -1,0 +1,48 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Hosting;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace POSServer.Tests
+{
+    /// <summary>
+    /// The program's own host, started on free 127.0.0.1 ports (HTTP and the TCP listener).
+    /// </summary>
+    public sealed class ServerHost : IDisposable
+    {
+        public string Url { get; }
+        public HttpClient Http { get; }
+        public IWebHost Host { get; }
+        public int TcpPort { get; }
+
+        public ServerHost()
+        {
+            Assert.True(Program.Initialize(new string[0]));
+            TcpPort = FreePort();
+            Program.POSConfig.TcpSocketPort = (uint)TcpPort;
+            Url = $"http://127.0.0.1:{FreePort()}";
+            Host = Program.BuildWebHost(new[] { "--urls", Url });
+            Host.Start();
+            Http = new HttpClient { BaseAddress = new Uri(Url) };
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            Http.Dispose();
+            Host.Dispose();
+        }
+    }
+}
