@@ -44,6 +44,7 @@ namespace POSServer
         public static string applicationPath = AppContext.BaseDirectory;
         public static AppSettings settings = new AppSettings();
         public static ServerConfig POSConfig = new ServerConfig();
+        public static POSDevicesConfig POSDevicesConfig;
 
         public static void Main(string[] args)
         {
@@ -84,6 +85,7 @@ namespace POSServer
             string fileConfig = Path.Combine(applicationPath, "server.json");
             if (File.Exists(fileConfig))
                 POSConfig = JsonConvert.DeserializeObject<ServerConfig>(File.ReadAllText(fileConfig)) ?? new ServerConfig();
+            POSDevicesConfig = new POSDevicesConfig(Path.Combine(applicationPath, "pos_devices.json"));
             return true;
         }
 
