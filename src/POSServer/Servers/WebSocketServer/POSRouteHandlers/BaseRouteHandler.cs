@@ -4,8 +4,12 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CommonClasses;
+using CommonClasses.ClassesExtension;
+using CommonClasses.Devices.POSTerminal.Statuses;
+using CommonClasses.Localization;
 using CommonClasses.TransportProtocol.ExternalClientConnect;
 using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json;
 using Serilog;
 
 namespace POSServer.Servers.WebSocketServer.POSRouteHandlers
@@ -140,6 +144,42 @@ namespace POSServer.Servers.WebSocketServer.POSRouteHandlers
         protected static string GetTextMessage(WebSocketReceiveResult result, byte[] buffer)
         {
             return Encoding.UTF8.GetString(buffer, 0, result.Count);
+        }
+
+        /// <summary>
+        /// Runs one request and turns its result into the JSON reply: the data of a known result type,
+        /// else an ErrorResponse (unknown result, or the exception's code and texts).
+        /// </summary>
+        protected string BuildReply(Func<Result> request)
+        {
+            try
+            {
+                switch (request())
+                {
+                    case Result<BaseResponseDTO> r: return JsonConvert.SerializeObject(r.GetData());
+                    case Result<CommonClasses.Response.HTTPValidationError> r: return JsonConvert.SerializeObject(r.GetData());
+                    case Result<CommonClasses.Response.ValidationError> r: return JsonConvert.SerializeObject(r.GetData());
+                    case Result<ErrorResponse> r: return JsonConvert.SerializeObject(r.GetData());
+                    case Result<CommonClasses.Devices.Search.POS.POSScanResponse> r: return JsonConvert.SerializeObject(r.GetData());
+                    case var r:
+                        var er = new ErrorResponse
+                        {
+                            success = false,
+                            code = TerminalStatuses.ResultCodeIsUnknown.Code(),
+                            description = TerminalStatuses.ResultCodeIsUnknown.Description(_language),
+                            error = TerminalStatuses.ResultCodeIsUnknown.DescriptionAdditional(_language)
+                        };
+                        if (r != null)
+                            er.description += " => " + JsonConvert.SerializeObject(r);
+                        return JsonConvert.SerializeObject(er);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Fatal(ex, "Unhandled exception");
+                var error = ex.AdditionalData();
+                return JsonConvert.SerializeObject(new ErrorResponse { success = false, code = error.ErrorCode, description = error.ErrorMessage, error = error.ErrorDescription });
+            }
         }
 
         public abstract Task RunAsync();
