@@ -107,6 +107,11 @@ namespace CommonClasses
         [System.ComponentModel.Description("А-Банк")]
         abank = 11,
 
+        [System.Runtime.Serialization.EnumMember(Value = @"retail")]
+        [PaymentMode(PaymentMode.classic)]
+        [System.ComponentModel.Description("Ритейл")]
+        retail = 12,
+
         [System.Runtime.Serialization.EnumMember(Value = @"none")]
         [PaymentMode(PaymentMode.classic)]
         [System.ComponentModel.Description("Інший банк")]

@@ -3,18 +3,10 @@ using System.ComponentModel;
 using CommonClasses;
 using CommonClasses.ClassesExtension;
 using CommonClasses.Devices.POSTerminal.Statuses;
-using CommonClasses.Printing.Resources;
 using CommonClasses.Response;
-using POSServer.POSTerminals.Helper;
-using posnet;
 using Serilog;
 using CommonClasses.Localization;
-using CommonClasses.AMQ.Common;
-using CommonClasses.Configuration;
-using Microsoft.Data.Sqlite;
-using CommonClasses.Devices.POSTerminal.Operationes;
 using CommonClasses.Devices.POSTerminal;
-using CommonClasses.Devices.POSTerminal.Params;
 
 namespace POSServer.POSTerminals
 {

@@ -1,12 +1,10 @@
 using System;
 using CommonClasses;
 using CommonClasses.ClassesExtension;
-using CommonClasses.DIHelpers;
 using CommonClasses.Devices.POSTerminal;
 using CommonClasses.Devices.POSTerminal.Commands;
 using CommonClasses.Devices.POSTerminal.Statuses;
 using CommonClasses.Localization;
-using CommonClasses.Devices.POSTerminal.SubTypes;
 using Serilog;
 
 namespace POSServer.POSTerminals
@@ -45,7 +43,7 @@ namespace POSServer.POSTerminals
 
                     // An unmapped status still needs a usable message, so the raw terminal values
                     // are reported instead of a localized one.
-                    if (statusCode == TerminalStatuses.Unknown)
+                    if (statusCode == TerminalStatuses.None)
                     {
                         var lastError = new ErrorResponse();
                         lastError.success = false;
@@ -75,7 +73,7 @@ namespace POSServer.POSTerminals
 
             // The open failed, so no close is attempted; the status describes why opening failed.
             var statCode = getStatusCode();
-            if(statCode == TerminalStatuses.Unknown)
+            if(statCode == TerminalStatuses.None)
             {
                 var lastError = new ErrorResponse();
                 lastError.success = false;

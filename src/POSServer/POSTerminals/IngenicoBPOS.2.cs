@@ -17,7 +17,7 @@ namespace POSServer.POSTerminals
             DateTime t = DateTime.Now;
             while (notTimeout)
             {
-                if (POSTerminal.LastResult() == 2)
+                if (POSTerminal.LastResult == 2)
                 {
                     if ( POSTerminal.LastStatMsgCode == LastStatMsgCode)
                     {

@@ -1,13 +1,10 @@
 using CommonClasses;
-using CommonClasses.Enums;
 using CommonClasses.Logger;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using posnet;
 using POSServer.POSTerminals;
 using Serilog;
 using System;
-using static POSServer.Misc;
 
 namespace POSServer.POSTerminals
 {
@@ -65,7 +62,7 @@ namespace POSServer.POSTerminals
                     // A throw while reading a terminal property turns the call into a failure.
                     // Fields assigned before the throw stay in the returned DTO.
                     success = false;
-                    Logger.Console.Log(ex.Message + "\n" + ex.StackTrace, LogType.Fatal);
+                    CommonClasses.Logger.Console.Log(ex.Message + "\n" + ex.StackTrace, LogType.Fatal);
                     Log.Information(ex.Message + "\n" + ex.StackTrace);
                 }
 
@@ -117,7 +114,7 @@ namespace POSServer.POSTerminals
                 catch (Exception ex)
                 {
                     success = false;
-                    Logger.Console.Log(ex.Message + "\n" + ex.StackTrace, LogType.Fatal);
+                    CommonClasses.Logger.Console.Log(ex.Message + "\n" + ex.StackTrace, LogType.Fatal);
                     Log.Information(ex.Message + "\n" + ex.StackTrace);
                 }
 

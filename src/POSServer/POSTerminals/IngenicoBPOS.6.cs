@@ -1,17 +1,11 @@
 using CommonClasses;
 using CommonClasses.Devices.POSTerminal;
 using CommonClasses.Devices.POSTerminal.Statuses;
-using CommonClasses.Models;
-using CommonClasses.Models.Settings;
-using CommonClasses.Models.Store;
-using CommonClasses.SystemOperations.Devices.Drivers;
 using CommonClasses.SystemOperations.Process;
 using Newtonsoft.Json;
 using RestSharp;
 using Serilog;
 using System;
-using POSServer.ComponentModels;
-using POSServer.Settings;
 using POSServer.POSTerminals;
 
 namespace POSServer.POSTerminals

@@ -10,9 +10,6 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Management;
 using System.Text.Json;
-using INTEROP.POSNET;
-using INTEROP.POSNET.EventArgs;
-using INTEROP.POSNET.Flow;
 
 namespace POSServer.POSTerminals
 {
@@ -114,7 +111,7 @@ namespace POSServer.POSTerminals
                                 // the purchase step stays in task.result while the error fields
                                 // describe the Confirm failure.
                                 TerminalStatuses Statuscode = getStatusCode();
-                                if (Statuscode == TerminalStatuses.Unknown)
+                                if (Statuscode == TerminalStatuses.None)
                                 {
                                     task.code = TerminalStatuses.ResultCodeIsUnknown.Code();
                                     // For an unmapped status the raw terminal values are exposed:
@@ -146,7 +143,7 @@ namespace POSServer.POSTerminals
                             POSTerminal.Cancel();
                         }
                         TerminalStatuses Statuscode = getStatusCode();
-                        if (Statuscode == TerminalStatuses.Unknown)
+                        if (Statuscode == TerminalStatuses.None)
                         {
                             task.code = TerminalStatuses.ResultCodeIsUnknown.Code();
                             task.error = $"{(POSTerminal.LastErrorCode == 4 ? $"ResponseCode={POSTerminal.ResponseCode}" : $"ErrorCode={POSTerminal.LastErrorCode}")} " +
@@ -192,7 +189,7 @@ namespace POSServer.POSTerminals
                 task.success = false;
                 TerminalStatuses Statuscode = getStatusCode();
 
-                if (Statuscode == TerminalStatuses.Unknown)
+                if (Statuscode == TerminalStatuses.None)
                 {
                     task.code = TerminalStatuses.ResultCodeIsUnknown.Code();
                     task.error = $"{(POSTerminal.LastErrorCode == 4 ? $"ResponseCode={POSTerminal.ResponseCode}" : $"ErrorCode={POSTerminal.LastErrorCode}")} " +

@@ -12,7 +12,7 @@ namespace POSServer.POSTerminals
     /// Terminal driver whose Refund turns into a void when an invoice number is present; the result
     /// always carries success, code, error and msg.
     /// </summary>
-    class IngenicoBPOS : POSInterfaceBase
+    partial class IngenicoBPOS : POSInterfaceBase
     {
         public override BaseResponseDTO Refund(PerformVoidDTO value)
         {
@@ -88,7 +88,7 @@ namespace POSServer.POSTerminals
                         result.success = false;
 
                         var statusCode = getStatusCode();
-                        if (statusCode == TerminalStatuses.Unknown)
+                        if (statusCode == TerminalStatuses.None)
                         {
                             result.code = TerminalStatuses.ResultCodeIsUnknown.Code();
                             // Unmapped statuses expose the raw ResponseCode when the error code is
@@ -134,7 +134,7 @@ namespace POSServer.POSTerminals
                 // Open failed, so no Cancel or CommClose is sent; the status comes from the
                 // terminal's last error.
                 var statusCode = getStatusCode();
-                if (statusCode == TerminalStatuses.Unknown)
+                if (statusCode == TerminalStatuses.None)
                 {
                     result.code = TerminalStatuses.ResultCodeIsUnknown.Code();
                     result.error = (POSTerminal.LastErrorCode == 4 ? $"ResponseCode={POSTerminal.ResponseCode}" : $"ErrorCode={POSTerminal.LastErrorCode}") + " " + (!String.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) ? $": {POSTerminal.LastErrorDescription}" : $": Unknown description");

@@ -6,11 +6,10 @@ using System;
 using CommonClasses.ClassesExtension;
 
 using CommonClasses;
-using SerialCommunication;
 
 namespace POSServer.POSTerminals 
 {
-    class IngenicoBPOS : POSInterfaceBase
+    partial class IngenicoBPOS : POSInterfaceBase
     {
         /// <summary>
         /// Voids an earlier payment through POSTerminal. Failure is reported in the returned

@@ -1,20 +1,6 @@
 using CommonClasses.Devices;
-using CommonClasses.Devices.Printer;
-using CommonClasses.Devices.Scanner;
 using CommonClasses.Devices.Transport;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
-using CommonClasses.Devices.Transport.Filters.Print;
-using CommonClasses.Protocols.bPOS1.Descriptors;
-using CommonClasses.Protocols.bPOS1.Exceptions;
-using CommonClasses.Protocols.bPOS1.Messages.Request;
-using CommonClasses.Protocols.bPOS1.Messages.Request.Reprint_commands;
-using CommonClasses.Protocols.bPOS1.Messages.Request.Service_commands;
-using CommonClasses.Protocols.bPOS1.Messages.Response.Payment;
-using CommonClasses.Protocols.bPOS1.Messages.Response.Reconciliation_commands;
-using CommonClasses.Protocols.bPOS1.Messages.Response.Registration_commands;
-using CommonClasses.Protocols.bPOS1.Messages.Response.Reprint_commands;
-using CommonClasses.Protocols.bPOS1.Messages.Response.Service_commands;
-using CommonClasses.Protocols.bPOS1.Parser;
 using POSServer.POSTerminals.Ingenico_linux;
 using Serilog;
 using System;
@@ -35,16 +21,11 @@ namespace POSServer.POSTerminals
 
 		private string PathToLogs;
 
-		internal string id { get; set; } = string.Empty;
-
-
-		private object POSTerminal = null;
+		private dynamic POSTerminal = null;
 
 		private string InstallDriverPath = "\"" + Program.applicationPath + "\\ECRcommX.dll\"";
 
 		private int TimeOut = 90;
-
-		public bool connected { get; set; } = false;
 
 
 		public CommonClasses.Response.ValidationError lastValidationError = new CommonClasses.Response.ValidationError();

@@ -522,6 +522,27 @@ public enum TerminalStatuses
     [Description("Driver not used for protocol")]
     [LocalizedDescription(Language.Uk, "Driver not used for protocol.", "Драйвер не використовується для протоколу.")]
     DriverNotUsedForProtocol = 9049,
+
+    /// <summary>
+    /// Выполняется подключение к терминалу
+    /// </summary> 
+    [Description("Connection in progress")]
+    [LocalizedDescription(Language.Uk, "Connection in progress", "Виконується підключення до терміналу. Повторіть операцію трохи пізніше.")]
+    ConnectionInProgress = 9050,
+
+    /// <summary>
+    /// Соединение с терминалом еще не установлено
+    /// </summary> 
+    [Description("Connection not established yet")]
+    [LocalizedDescription(Language.Uk, "Connection not established yet", "З'єднання з терміналом ще не встановлено. Перевірте параметри підключення до терміналу.")]
+    ConnectionNotEstablishedYet = 9051,
+
+    /// <summary>
+    /// Нет связи с POS терминалом
+    /// </summary> 
+    [Description("No connection with POS terminal")]
+    [LocalizedDescription(Language.Uk, "No connection with POS terminal", "Відсутній зв'язок з платіжним терміналом. Перевірте підключення терміналу до ПК.")]
+    NoConnectionWithPOSTerminal = 9052,
     #endregion
 
     #region POS responses
