@@ -37,5 +37,7 @@ namespace CommonClasses
 		Balance,
 		Echo,
 		PartialVoid,
+		Totals,
+		Settlement,
 	}
 }

@@ -4,7 +4,6 @@ using CommonClasses.Helpers;
 using CommonClasses.Localization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using POSServer.Logging;
 using Serilog;
 using System;
 using System.Collections.Concurrent;
@@ -971,11 +970,12 @@ namespace POSServer.DataStorage
             string json =
                 System.Text.Encoding.UTF8.GetString(responseBytes);
 
-            // Deserialize back to model
+            // Deserialize back to model; strictly, so an ErrorResponse (it has description)
+            // does not pass for a BaseResponseDTO and takes the fallback
             try
             {
                 return Newtonsoft.Json.JsonConvert
-                    .DeserializeObject<Result<BaseResponseDTO>>(json);
+                    .DeserializeObject<Result<BaseResponseDTO>>(json, new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error });
             }
             catch
             {
@@ -1053,11 +1053,11 @@ namespace POSServer.DataStorage
 
             // Deserialize back to model
             // Result<BaseResponseDTO>
-            // Result<ErrorResponse>
+            // Result<ErrorResponse> (read strictly as above)
             try
             {
                 var result = Newtonsoft.Json.JsonConvert
-                    .DeserializeObject<Result<BaseResponseDTO>>(json);
+                    .DeserializeObject<Result<BaseResponseDTO>>(json, new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error });
 
                 var data = result?.GetData<BaseResponseDTO>();
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using CommonClasses.Devices.POSTerminal.Statuses;
 using Serilog;
 using CommonClasses;
-using CommonClasses.Log;
 using CommonClasses.Helpers;
 
 namespace POSServer.DataStorage
@@ -92,9 +91,9 @@ namespace POSServer.DataStorage
                             {
                                 Id_Request = reader["Id_Request"].ToString(),
                                 Id_Terminal = reader["Id_Terminal"].ToString(),
-                                Request = reader["Request"].ToString(),
+                                Request = (byte[])reader["Request"],
                             };
-                            if (reader["Response"] != DBNull.Value) info.Response = reader["Response"].ToString();
+                            if (reader["Response"] != DBNull.Value) info.Response = (byte[])reader["Response"];
                             if (reader["DateCreate"] != DBNull.Value) info.DateCreate = Convert.ToDateTime(reader["DateCreate"]);
                             if (reader["DateUpdate"] != DBNull.Value) info.DateUpdate = Convert.ToDateTime(reader["DateUpdate"]);
 
@@ -130,7 +129,7 @@ namespace POSServer.DataStorage
                             {
                                 Id_Request = reader["Id_Request"].ToString(),
                                 Id_Terminal = reader["Id_Terminal"].ToString(),
-                                TransactionData = reader["TransactionData"].ToString()
+                                TransactionData = (byte[])reader["TransactionData"]
                             };
                             if (reader["TxnType"] != DBNull.Value) info.TxnType = TransactionTypeHelper.GetTransactionType(Convert.ToByte(reader["TxnType"]));
                             if (reader["TransactionDate"] != DBNull.Value) info.TransactionDate = Convert.ToDateTime(reader["TransactionDate"]);

@@ -4,12 +4,14 @@ using System.Globalization;
 using System.Linq;
 using CommonClasses;
 using CommonClasses.Devices.POSTerminal.Statuses;
-using comm.ClassesExtension;
+using CommonClasses.ClassesExtension;
 using POSServer.POSTerminals.CYSANO.SmartOne;
 using POSServer.POSTerminals.CYSANO.SmartOne.Enums;
 using POSServer.POSTerminals.CYSANO.SmartOne.Responses;
 using Serilog;
 using Newtonsoft.Json.Linq;
+
+namespace POSServer.POSTerminals.CYSANO.SmartOne;
 
 /// <summary>
 /// Converts <see cref="CheckResponse"/> to <see cref="BaseResponseDTO"/>.
