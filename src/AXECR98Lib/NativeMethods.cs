@@ -159,5 +159,22 @@ namespace AXECR98Lib
         [DispId(0x000000bb)]
         uint PosGetLastReceiptNum([In] byte MerId);
     }
+    /// <summary>
+    /// The object of ProgID AxECR98.AxECRClass98 seen through its default interface. Its events
+    /// (OnTrxComplete, OnMsgReceived) are hooked by name on the object itself, see
+    /// SSI.ECR.CommandBlock.
+    /// </summary>
+    [ComImport]
+    [Guid("EFA160AC-6EBB-11D8-8ED8-B87A66FC103A")]
+    public interface AxECRClass98 : IAxECRClass98
+    {
+    }
+    public static class AxECRClass98Extensions
+    {
+        /// <summary>
+        /// Reads NameBank, whose DispId sits on the accessor only.
+        /// </summary>
+        public static string get_NameBank(this AxECRClass98 ecr) => ecr.NameBank;
+    }
 }
 ////////////////////////////////////////////////////////////////////////// AxECR98Lib End

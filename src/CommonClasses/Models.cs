@@ -110,7 +110,12 @@ namespace CommonClasses
         [System.Runtime.Serialization.EnumMember(Value = @"none")]
         [PaymentMode(PaymentMode.classic)]
         [System.ComponentModel.Description("Інший банк")]
-        none = 9999
+        none = 9999,
+
+        [System.Runtime.Serialization.EnumMember(Value = @"teldelio")]
+        [PaymentMode(PaymentMode.classic)]
+        [System.ComponentModel.Description("Телделіо")]
+        teldelio = 13
     }
 
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "10.3.1.0 (Newtonsoft.Json v11.0.0.0)")]

@@ -37,5 +37,6 @@ namespace CommonClasses
 		Balance,
 		Echo,
 		PartialVoid,
+		VoidRefund,
 	}
 }

@@ -1,6 +1,7 @@
 using CardPay;
 using CommonClasses.Devices;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
+using System;
 
 namespace POSServer.POSTerminals
 {

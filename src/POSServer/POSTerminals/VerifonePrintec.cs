@@ -1,12 +1,10 @@
-using BrandingTerminalDevice;
 using CardPay;
 using CommonClasses;
 using CommonClasses.ClassesExtension;
 using CommonClasses.Devices.POSTerminal;
-using CommonClasses.Devices.POSTerminal.CardPayPosApi.Models;
 using CommonClasses.Devices.POSTerminal.Statuses;
 using CommonClasses.Localization;
-using CommonClasses.TerminalCommands;
+using POSServer.POSTerminals.Verifone;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -22,13 +20,11 @@ namespace POSServer.POSTerminals
     class VerifonePrintec : POSInterfaceBase
     {
         private readonly CommonClasses.Devices.POSDeviceDTO _deviceConfig;
-        public string id { get; set; } = string.Empty;
         bool _NeedReconnect = true;
         public Language Language { get; set; } = Language.Uk;
         private string PathToLogs;
         private PosApi posApi;
         private POSDriver _driver;
-        public bool connected { get; set; }
         private bool breakCurrentCommand { get; set; }
         public bool PaymentSignMode { get; set; }
         public override string LogFileName => "vppos";

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using AXECR98Lib;
 using CommonClasses;
+using CommonClasses.ClassesExtension;
 using CommonClasses.Devices;
 using CommonClasses.Devices.POSTerminal.Statuses;
 using CommonClasses.Devices.Transport;
@@ -41,6 +42,25 @@ namespace POSServer.POSTerminals.SSI.ECR
         public IAxECRClass98? POSTerminal
         {
             get { return _posDriver?.posApi; }
+        }
+
+        /// <summary>
+        /// Hooks the terminal's completion and status events, then opens the session. A failed
+        /// open is thrown with its status, since no completion event would follow a command.
+        /// </summary>
+        public CommandBlock(POSDriver posDriver, bool needReconnect = false)
+        {
+            _posDriver = posDriver;
+            _needReconnect = needReconnect;
+
+            // Bound by name through the COM object's own type information: the IDs of its event
+            // interface are not declared in AXECR98Lib.
+            dynamic events = _posDriver.posApi;
+            events.OnTrxComplete += new _IAxECRClass98Events_OnTrxCompleteEventHandler(OnTrxComplete);
+            events.OnMsgReceived += new _IAxECRClass98Events_OnMsgReceivedEventHandler(OnMsgReceived);
+
+            if (Connect() is Result<ErrorResponse> fail)
+                throw new ServiceCommandsExceptions(fail.Data.code, fail.Data.description, fail.Data.error);
         }
 
         public void Dispose()

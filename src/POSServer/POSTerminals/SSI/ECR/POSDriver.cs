@@ -2,7 +2,6 @@ using AXECR98Lib;
 using CommonClasses;
 using CommonClasses.ClassesExtension;
 using CommonClasses.Consts;
-using CommonClasses.Devices.POS;
 using CommonClasses.Devices.POSTerminal.Statuses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using CommonClasses.Localization;
