@@ -39,5 +39,6 @@ namespace CommonClasses
 		PartialVoid,
 		Totals,
 		Settlement,
+		VoidRefund,
 	}
 }
