@@ -1,7 +1,7 @@
 using CommonClasses.Devices.POSTerminal.Statuses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using Newtonsoft.Json;
-using POSServer.Extensions;
+using CommonClasses;
 using Serilog;
 using System;
 using System.IO;

@@ -1,4 +1,5 @@
 using System;
+using CommonClasses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using CommonClasses.Devices.POSTerminal.Statuses;
 using Newtonsoft.Json;

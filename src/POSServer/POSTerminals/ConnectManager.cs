@@ -1,7 +1,6 @@
 using CommonClasses.Devices.POSTerminal.Statuses;
 using Newtonsoft.Json;
-using POSServer.Extensions;
-using POSServer.POSTerminals.Commands;
+using CommonClasses;
 using Serilog;
 using System;
 using System.IO;

@@ -154,7 +154,7 @@ namespace POSServer.POSTerminals
                 var request = new RestRequest();
                 request.AddJsonBody(cmd);
 
-                IRestResponse response = client.Post(request);
+                RestResponse response = client.Post(request);
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {

@@ -68,6 +68,7 @@ namespace POSServer.POSTerminals.KKM
 		/// </summary>
 		PrintData,
 		ExecuteApp,
-		CloseApp
+		CloseApp,
+		Nothing
 	}
 }

@@ -15,6 +15,8 @@ namespace POSServer.POSTerminals.KKM
 
 		CancelOperastion, //4
 
-		Close //5
+		Close, //5
+
+		Nothing //6
 	}
 }

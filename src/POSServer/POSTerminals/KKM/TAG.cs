@@ -120,7 +120,7 @@ namespace POSServer.POSTerminals.KKM
 		/// Writes one "code=value" field encoded in the given code page. For example, AMOUNT with
 		/// "1000" becomes the bytes of "05=1000".
 		/// </summary>
-		public static void AddTagToBuffer(this MemoryStream stream, TAG tag, string value, int codePage)
+		public static void AddTagToBuffer(this MemoryStream stream, TAG tag, string value, int codePage = 1251)
 		{
 			string TAG_code = tag.GetCode();
 			stream.Write(Encoding.GetEncoding(codePage).GetBytes(TAG_code), 0, TAG_code.Length);

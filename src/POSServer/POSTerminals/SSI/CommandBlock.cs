@@ -1,5 +1,5 @@
 using CommonClasses.ClassesExtension;
-using CommonClasses.Devices.POSTerminal.StatusesConverting.SSI;
+using CommonClasses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using CommonClasses.Localization;
 using Newtonsoft.Json;
@@ -102,7 +102,7 @@ namespace POSServer.POSTerminals.SSI
         private bool IsFinancialOperation(Action action)
         {
             return
-                action == Action.Sale ||
+                action == Action.Purchase ||
                 action == Action.Void ||
                 action == Action.Refund ||
                 action == Action.CashBack ||

@@ -1,16 +1,10 @@
-using AXECR98Lib;
 using CommonClasses;
 using CommonClasses.ClassesExtension;
 using CommonClasses.Consts;
-using CommonClasses.Devices.POS;
 using CommonClasses.Devices.POSTerminal.Statuses;
-using CommonClasses.Devices.ReceiptPrinter.ConnectProperties;
-using CommonClasses.Devices.ReceiptPrinter.Statuses;
-using CommonClasses.Enums;
 using CommonClasses.Localization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
-using POSServer.POSTerminals.SSI.ECR;
 using Serilog;
 using System;
 using System.Collections.Generic;
