@@ -45,6 +45,7 @@ namespace POSServer
         public static AppSettings settings = new AppSettings();
         public static ServerConfig POSConfig = new ServerConfig();
         public static POSDevicesConfig POSDevicesConfig;
+        public static SocketDeviceClients socketDeviceClients = new SocketDeviceClients();
 
         public static void Main(string[] args)
         {

@@ -19,7 +19,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using POSServer.POSTerminals;
-using POSServer.Servers.HttpServer.HttpMessageHandlers;
 using POSServer.Servers.WebSocketServer;
 using POSServer.Servers.WebSocketServer.POSRouteHandlers;
 using POSServer.Swagger;
@@ -495,7 +494,7 @@ namespace POSServer.Controllers
                     description = TerminalStatuses.InvalidTerminalId.Description(Language.Uk) + " > Id " + deviceId,
                     error = $"{TerminalStatuses.InvalidTerminalId.DescriptionAdditional(Language.Uk)}"
                 });
-                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, StatusCode: 404);
+                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, statusCode: 404);
             }
 
         }
@@ -533,7 +532,7 @@ namespace POSServer.Controllers
                     description = TerminalStatuses.InvalidTerminalId.Description(Language.Uk) + " > Id " + deviceId,
                     error = $"{TerminalStatuses.InvalidTerminalId.DescriptionAdditional(Language.Uk)}"
                 });
-                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, StatusCode: 404);
+                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, statusCode: 404);
             }
 
         }
@@ -578,7 +577,7 @@ namespace POSServer.Controllers
                     description = TerminalStatuses.InvalidTerminalId.Description(Language.Uk) + " > Id " + device_id,
                     error = $"{TerminalStatuses.InvalidTerminalId.DescriptionAdditional(Language.Uk)}"
                 });
-                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, StatusCode: 404);
+                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, statusCode: 404);
             }
         }
 
@@ -777,7 +776,7 @@ namespace POSServer.Controllers
                     description = TerminalStatuses.InvalidTerminalId.Description(Language.Uk) + " > Id " + device_id,
                     error = $"{TerminalStatuses.InvalidTerminalId.DescriptionAdditional(Language.Uk)}"
                 });
-                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, StatusCode: 404);
+                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, statusCode: 404);
             }
         }
 
@@ -819,7 +818,7 @@ namespace POSServer.Controllers
                     description = TerminalStatuses.InvalidTerminalId.Description(Language.Uk) + " > Id " + device_id,
                     error = $"{TerminalStatuses.InvalidTerminalId.DescriptionAdditional(Language.Uk)}"
                 });
-                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, StatusCode: 404);
+                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, statusCode: 404);
             }
         }
 
@@ -836,7 +835,7 @@ namespace POSServer.Controllers
         {
             HttpContext context = ControllerContext.HttpContext;
 
-            using (ControllerExecution<PerformPurchaseDTO> controller = new(Context: base.HttpContext))
+            using (ControllerExecution<PerformPurchaseDTO> controller = new(httpContext: base.HttpContext))
             {
                 Result result;
                 if (controller.isDataReading)
@@ -920,7 +919,7 @@ namespace POSServer.Controllers
                     description = TerminalStatuses.InvalidTerminalId.Description(Language.Uk) + " > Id " + device_id,
                     error = $"{TerminalStatuses.InvalidTerminalId.DescriptionAdditional(Language.Uk)}"
                 });
-                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, StatusCode: 404);
+                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, statusCode: 404);
             }
         }
 
@@ -989,7 +988,7 @@ namespace POSServer.Controllers
                     description = TerminalStatuses.InvalidTerminalId.Description(Language.Uk) + " > Id " + device_id,
                     error = $"{TerminalStatuses.InvalidTerminalId.DescriptionAdditional(Language.Uk)}"
                 });
-                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, StatusCode: 404);
+                ControllerExtensions.SetResponse(controller: ControllerContext, res: result, statusCode: 404);
             }
         }
 

@@ -47,11 +47,11 @@ namespace POSServer.Controllers
             context.Response.StatusCode = 200;
             jsonResult = JsonConvert.SerializeObject(result3.GetData());
             break;
-          case Result<Response.HTTPValidationError> result4:
+          case Result<CommonClasses.Response.HTTPValidationError> result4:
             context.Response.StatusCode = 400;
             jsonResult = JsonConvert.SerializeObject(result4.GetData());
             break;
-          case Result<Response.ValidationError> result5:
+          case Result<CommonClasses.Response.ValidationError> result5:
             context.Response.StatusCode = 422;
             jsonResult = JsonConvert.SerializeObject(result5.GetData());
             break;

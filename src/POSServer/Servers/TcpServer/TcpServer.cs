@@ -18,7 +18,7 @@ namespace POSServer.Servers.TcpServer
         private readonly int _port;
         private TcpListener _listener;
 
-        public SocketDeviceClients Clients { get; } = new SocketDeviceClients();
+        public SocketDeviceClients Clients => Program.socketDeviceClients;
 
         public TcpServer(string host, int port)
         {
