@@ -23,4 +23,21 @@ namespace CommonClasses
         mac = 3,
 
     }
+
+    public static class OperatingSystemExtensions
+    {
+        /// <summary>
+        /// OSVersion.Platform is Unix on Linux and on macOS alike, so the OS is asked directly.
+        /// </summary>
+        public static typeOS GetTypeOS(this System.OperatingSystem os)
+        {
+            if (System.OperatingSystem.IsWindows())
+                return typeOS.win;
+            if (System.OperatingSystem.IsLinux())
+                return typeOS.linux;
+            if (System.OperatingSystem.IsMacOS())
+                return typeOS.mac;
+            return typeOS.unknown;
+        }
+    }
 }

@@ -1,4 +1,3 @@
-using CommonClasses.Devices.Enums;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -165,7 +164,7 @@ namespace CommonClasses.Devices.Helpers
                     command = "ip";
                     args = "neigh show";
                     // Формат Linux: 192.168.1.1 dev eth0 lladdr AA:BB:CC:DD:EE:FF REACHABLE
-                    regex = @"(\d+\.\d+\.\d+\.\d+)\s+\S+\s+lladdr\s+([a-f0-9:]{17})";
+                    regex = @"(\d+\.\d+\.\d+\.\d+)\s+dev\s+\S+\s+lladdr\s+([a-f0-9:]{17})";
                     break;
                 case typeOS.mac:
                     command = "arp";

@@ -1,8 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using CommonClasses.Devices.Search.Core.Requests;
 using CommonClasses.Devices.Search.Core;
-using CommonClasses.Devices.Search.Net;
-using CommonClasses.Devices.Search.Posprinter;
-using CommonClasses.Devices.Search.Tableprinter;
 using CommonClasses.Devices.Search.USB;
 
 namespace CommonClasses.Devices.Search

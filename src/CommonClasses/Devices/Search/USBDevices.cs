@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using CommonClasses;
 using CommonClasses.TerminalsData;
 using Serilog;

@@ -1,3 +1,6 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 using CommonClasses.Devices.Search.Core;
 using CommonClasses.TerminalsData;
 using CommonClasses.Devices.Utils.USB;
@@ -7,12 +10,12 @@ namespace CommonClasses.Devices.Search.USB
 {
     public class USBScanner : ScannerBase
     {
-        private readonly Terminals _terminals;
+        private readonly TerminalsData.Terminals _terminals;
         /// <summary>
         /// USB devices are reported under the rs232 connect type, matching USBSearchRequest.
         /// </summary>
         public override ConnectType ConnectType { get => ConnectType.rs232; }
-        public USBScanner(Terminals terminals)
+        public USBScanner(TerminalsData.Terminals terminals)
         {
             _terminals = terminals;
         }

@@ -103,7 +103,7 @@ namespace CommonClasses.Devices.Utils.Network
                 case typeOS.linux:
                     fileName = "ip";
                     arguments = "neigh show";
-                    regex = @"(\d+\.\d+\.\d+\.\d+)\s+\S+\s+lladdr\s+([a-f0-9:]{17})";
+                    regex = @"(\d+\.\d+\.\d+\.\d+)\s+dev\s+\S+\s+lladdr\s+([a-f0-9:]{17})";
                     break;
 
                 case typeOS.mac:

@@ -11,7 +11,7 @@ namespace CommonClasses.Devices.Utils.USB
 {
     public static class USBUtils
     {
-        public static List<USBDeviceInfo> GetUSBDevices(Terminals terminals, CancellationToken cancellationToken)
+        public static List<USBDeviceInfo> GetUSBDevices(TerminalsData.Terminals terminals, CancellationToken cancellationToken)
         {
             List<USBDeviceInfo> DeviceList = new List<USBDeviceInfo>();
 

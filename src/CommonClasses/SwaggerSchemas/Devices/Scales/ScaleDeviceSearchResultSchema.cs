@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 
 using Newtonsoft.Json;
-using CommonClasses.Devices.OnlinePOS.Models;
 using CommonClasses.ScalesServer.Devices;
 
 namespace CommonClasses.SwaggerSchemas.Devices.Scales
