@@ -17,10 +17,17 @@ using CommonClasses.Devices.Search.USB;
 using CommonClasses.Devices.Transport;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using CommonClasses.Localization;
+using CommonClasses.Logger;
 using CommonClasses.SwaggerSchemas.Devices.POS;
 using CommonClasses.SwaggerSchemas.MappingDeviceInfoCreate;
 using CommonClasses.Terminals;
 using Newtonsoft.Json;
+using POSServer.POSTerminals;
+using POSServer.POSTerminals.AsaPECr;
+using POSServer.POSTerminals.CYSANO.SmartOne;
+using POSServer.POSTerminals.KKM;
+using POSServer.POSTerminals.POSProtocolAdditional;
+using POSServer.POSTerminals.SSI.ECR;
 using Serilog;
 
 namespace POSServer
@@ -33,6 +40,20 @@ namespace POSServer
         private static readonly object setupMapLock = new object();
         private static string setupMap;
         private static CommonClasses.TerminalsData.Terminals usbTerminals;
+        private static readonly Dictionary<string, POSInterfaceBase> drivers = new Dictionary<string, POSInterfaceBase>();
+        private static DataStorage.DataStorage storage;
+
+        /// <summary>
+        /// The result store; opened on first use in the application folder.
+        /// </summary>
+        private static DataStorage.DataStorage Storage
+        {
+            get
+            {
+                lock (drivers)
+                    return storage ??= new DataStorage.DataStorage(Path.Combine(Program.applicationPath, "POSServer.db"));
+            }
+        }
 
         /// <summary>
         /// The catalogue of the USB terminals (VID/PID) the USB search reports; read on first use.
@@ -85,8 +106,7 @@ namespace POSServer
                             {
                                 Value = device.Value.ToString(),
                                 Description = device.Description,
-                                // TODO(issue 4): driver installed flag (POSProtocolSchemaExtensions.VerifyDriverProtocolInstalled on this list)
-                                Protocols = Terminals.GetProtocolType(bank, device.Value).Where(p => p != null).ToList()
+                                Protocols = Terminals.GetProtocolType(bank, device.Value).Where(p => p != null).ToList().VerifyDriverProtocolInstalled()
                             }).ToList()
                         });
                     }
@@ -193,6 +213,11 @@ namespace POSServer
             {
                 return Fail(ex);
             }
+            finally
+            {
+                // The search ends here, so its id is free for the next one.
+                CommonClasses.TaskProcessManager.TaskProcessManager.Remove(request.ScanId ?? "");
+            }
         }
 
         /// <summary>
@@ -250,6 +275,229 @@ namespace POSServer
             {
                 return Fail(ex);
             }
+        }
+
+        /// <summary>
+        /// The driver of the device's protocol.
+        /// </summary>
+        private static POSInterfaceBase CreateDriver(POSDeviceDTO device)
+        {
+            string pathToLogs = LogPathResolver.GetCategoryPathByDate(device.Protocol.ToString());
+            switch (device.Protocol)
+            {
+                case ProtocolType.IngenicoBPOS:
+                case ProtocolType.BPOS1_NO_CONFIRM:
+                    return new IngenicoBPOS(device, pathToLogs);
+                case ProtocolType.PrivatJSON:
+                    return new PrivatJSON(device, pathToLogs);
+                case ProtocolType.SSIJson:
+                    return new POSTerminals.SSI.JSON(device, pathToLogs);
+                case ProtocolType.SSIECR:
+                    return new ECR98(device, pathToLogs);
+                case ProtocolType.VerifonePrintec:
+                    return new VerifonePrintec(device, pathToLogs);
+                case ProtocolType.KKM_2_0:
+                    return new KKM20(device, Program.socketDeviceClients, pathToLogs);
+                case ProtocolType.Asap_PEC:
+                    return new Asap(device, null, pathToLogs);
+                case ProtocolType.SmartOne_PEC:
+                    return new SmartOnePayment(device, pathToLogs);
+                default:
+                    throw TerminalStatuses.ProtocolIsNotSupported.GetServiceCommandException(device.Protocol.ToString());
+            }
+        }
+
+        /// <summary>
+        /// The driver of a registered device, kept while its configuration stays the same, so that its lock holds
+        /// across requests; a device that is not registered gets a driver of its own.
+        /// </summary>
+        private static POSInterfaceBase GetDriver(POSDeviceDTO device)
+        {
+            if (string.IsNullOrEmpty(device.Id) || Program.POSDevicesConfig.GetDeviceById(device.Id) != device)
+                return CreateDriver(device);
+            lock (drivers)
+            {
+                if (!drivers.TryGetValue(device.Id, out POSInterfaceBase driver))
+                    drivers[device.Id] = driver = CreateDriver(device);
+                return driver;
+            }
+        }
+
+        /// <summary>
+        /// Runs one operation on the device's driver under the device lock, and stores its request and result.
+        /// </summary>
+        private static Result Run(POSDeviceDTO device, string idProcess, object request, Func<POSInterfaceBase, Result> operation)
+        {
+            if (device == null)
+                return Fail(TerminalStatuses.DeviceIdNotFound);
+
+            POSInterfaceBase driver;
+            try
+            {
+                driver = GetDriver(device);
+            }
+            catch (Exception ex)
+            {
+                return Fail(ex);
+            }
+
+            idProcess = string.IsNullOrWhiteSpace(idProcess) ? Guid.NewGuid().ToString() : idProcess;
+            if (!driver.LockDevice(idProcess))
+                return Fail(TerminalStatuses.DeviceBusy, device.Id);
+
+            string idRequest = null;
+            Result result;
+            try
+            {
+                if (request != null && !string.IsNullOrEmpty(device.Id))
+                    idRequest = Storage.AddRequest(device.Id, null, JsonConvert.SerializeObject(request));
+                result = operation(driver);
+                if (request != null)
+                    driver.lastOperationResult = result;
+            }
+            catch (Exception ex)
+            {
+                result = Fail(ex);
+            }
+            finally
+            {
+                driver.UnlockDevice(idProcess);
+            }
+            if (idRequest != null)
+                Storage.AddResponse(device.Id, idRequest, result);
+            Program.POSDevicesConfig.SetDeviceConnected(device.Id, result.Success ? TerminalStatuses.Success : TerminalStatuses.None);
+            return result;
+        }
+
+        /// <summary>
+        /// The answer of a terminal operation: its data, whether the terminal approved it or not.
+        /// </summary>
+        private static Result Answer(BaseResponseDTO response)
+        {
+            return response == null
+                ? Fail(TerminalStatuses.ResultCodeIsUnknown)
+                : new Result<BaseResponseDTO>(response) { Success = response.success, ErrorCode = response.code, Error = response.error, Description = response.msg };
+        }
+
+        private static Result Operation(string deviceId, string idProcess, object request, Func<POSInterfaceBase, BaseResponseDTO> operation)
+        {
+            return Run(Program.POSDevicesConfig.GetDeviceById(deviceId), idProcess, request, driver => Answer(operation(driver)));
+        }
+
+        public static Result GetDevices(string codeRegistration)
+        {
+            return Result.Ok(Program.POSDevicesConfig.DevicesInfo(codeRegistration));
+        }
+
+        public static Result DeviceRegister(POSDeviceDTO device)
+        {
+            if (device == null)
+                return Fail(TerminalStatuses.ArgumentError, "device");
+            Program.POSDevicesConfig.RegisterDevice(device);
+            lock (drivers)
+                drivers.Remove(device.Id);
+            return Result.Ok(device);
+        }
+
+        public static Result DeviceDelete(string deviceId)
+        {
+            if (!Program.POSDevicesConfig.Delete(deviceId))
+                return Fail(TerminalStatuses.DeviceIdNotFound, deviceId);
+            lock (drivers)
+                drivers.Remove(deviceId);
+            return Result.Ok(new BaseResponseDTO() { success = true, id = deviceId });
+        }
+
+        public static Result SaveConfig()
+        {
+            return Program.POSDevicesConfig.Save()
+                ? Result.Ok(new BaseResponseDTO() { success = true, msg = Program.POSDevicesConfig.ConfigFile ?? "" })
+                : Fail(TerminalStatuses.DeviceConfigurationIsNotSaved);
+        }
+
+        public static Result Purchase(string deviceId, PerformPurchaseDTO value)
+        {
+            return Operation(deviceId, value?.id, value, driver => driver.Purchase(value));
+        }
+
+        /// <summary>
+        /// Cancels a payment: the driver refunds it, or voids it when the request names its invoice.
+        /// </summary>
+        public static Result Cancel(string deviceId, PerformVoidDTO value)
+        {
+            return Operation(deviceId, value?.id, value, driver => driver.Refund(value));
+        }
+
+        public static Result Ping(string deviceId)
+        {
+            return Run(Program.POSDevicesConfig.GetDeviceById(deviceId), null, null, driver =>
+            {
+                Result ping = driver.Ping();
+                return ping.Success ? new Result<POSInterfaceBase>(driver) { Success = true, Description = ping.Description } : ping;
+            });
+        }
+
+        /// <summary>
+        /// The result of the device's last operation, as the result store holds it.
+        /// </summary>
+        public static Result LastResultOperation(string deviceId)
+        {
+            if (!Program.POSDevicesConfig.DeviceExists(deviceId))
+                throw TerminalStatuses.DeviceIdNotFound.GetServiceCommandException(deviceId);
+            return Storage.GetLastResult(deviceId) ?? throw TerminalStatuses.ResponseNotFound.GetServiceCommandException(deviceId);
+        }
+
+        public static Result GetTerminalInfo(POSDeviceDTO device)
+        {
+            return Run(device, null, null, driver => driver.GetTerminalInfo());
+        }
+
+        public static Result GetAcquirers(string deviceId)
+        {
+            // Acquirers by their number, as the terminal lists its merchants.
+            return Run(Program.POSDevicesConfig.GetDeviceById(deviceId), null, null, driver => Result.Ok(
+                (driver.GetAcquirers()?.merchants ?? Array.Empty<Merchant>()).Where(m => int.TryParse(m.id, out _)).ToDictionary(m => int.Parse(m.id), m => m.name)));
+        }
+
+        public static Result GetMerchants(POSDeviceDTO device)
+        {
+            return Run(device, null, null, driver => Result.Ok(driver.GetMerchants()));
+        }
+
+        public static Result GetBatchTotals(string deviceId, string merchantId)
+        {
+            return Operation(deviceId, null, new { operation = nameof(GetBatchTotals), merchantId }, driver => driver.GetBatchTotals(merchantId ?? ""));
+        }
+
+        public static Result PrintBatchTotals(string deviceId, string merchantId)
+        {
+            return Operation(deviceId, null, new { operation = nameof(PrintBatchTotals), merchantId }, driver => driver.PrintBatchTotals(merchantId ?? ""));
+        }
+
+        public static Result PrintBatchJournal(string deviceId, string merchantId)
+        {
+            return Operation(deviceId, null, new { operation = nameof(PrintBatchJournal), merchantId }, driver => driver.PrintBatchJournal(merchantId ?? ""));
+        }
+
+        public static Result Settlement(string deviceId, string merchantId)
+        {
+            return Operation(deviceId, null, new { operation = nameof(Settlement), merchantId }, driver => driver.Settlement(merchantId ?? ""));
+        }
+
+        public static Result PrintLastSettleCopy(string deviceId, string merchantId)
+        {
+            return Operation(deviceId, null, new { operation = nameof(PrintLastSettleCopy), merchantId }, driver => driver.PrintLastSettleCopy(merchantId ?? ""));
+        }
+
+        public static Result DriverProtocolInformation(ProtocolType protocol)
+        {
+            POSProtocolSchema schema = protocol.GetProtocolInformation(DeviceType.privatbank).VerifyDriverProtocolInstalled();
+            return schema?.DriverProtocol == null ? Fail(TerminalStatuses.ProtocolIsNotSupported, protocol.ToString()) : Result.Ok(schema.DriverProtocol);
+        }
+
+        public static Result DriverProtocolInstall(ProtocolType protocol)
+        {
+            return POSProtocolSchemaExtensions.DriverProtocolInstall(protocol.GetProtocolInformation(DeviceType.privatbank));
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
-using POSServer.CommonClasses;
+using CommonClasses;
 
 namespace POSServer.DeviceManagement
 {

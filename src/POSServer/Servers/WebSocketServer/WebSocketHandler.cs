@@ -11,6 +11,7 @@ using CommonClasses.Devices.Search.Core;
 using CommonClasses.Devices.Search.POS;
 using CommonClasses.Localization;
 using CommonClasses.TransportProtocol.ExternalClientConnect;
+using Logger = CommonClasses.Logger;
 
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -426,10 +427,10 @@ namespace POSServer.Servers.WebSocketServer
             {
                 // Any Result subtype not listed below falls into the default branch and becomes a
                 // ResultCodeIsUnknown error.
-                var result = POSWebService.GetDeviceData(data);
+                var result = ServiceCommand.GetDevices(data);
                 switch (result)
                 {
-                    case Result<DeviceDTO[]> rDeviceDTOArray:
+                    case Result<CommonClasses.Devices.POSDeviceDTO[]> rDeviceDTOArray:
                         // SendAsync is not awaited here. Its own catch keeps send failures out of
                         // this method.
                         SendAsync(JsonConvert.SerializeObject(rDeviceDTOArray.GetData()));
@@ -493,7 +494,7 @@ namespace POSServer.Servers.WebSocketServer
                     var result = ServiceCommand.SearchTerminals(request);
                     switch (result)
                     {
-                        case Result<DeviceDTO> rDeviceDTO:
+                        case Result<POSScanResponse> rDeviceDTO:
                             SendAsync(JsonConvert.SerializeObject(rDeviceDTO.GetData()));
                             break;
                         case Result<CommonClasses.Response.HTTPValidationError> rHTTPValidationError:
@@ -508,7 +509,7 @@ namespace POSServer.Servers.WebSocketServer
                         case Result<System.Net.IPAddress[]> rIPAddressArray:
                             SendAsync(JsonConvert.SerializeObject(rIPAddressArray.GetData()?.Select(ip => ip.ToString()).ToArray()));
                             break;
-                        case Result<TerminalsData.DeviceDataUSB[]> rDeviceDataUSBArray:
+                        case Result<CommonClasses.TerminalsData.DeviceDataUSB[]> rDeviceDataUSBArray:
                             SendAsync(JsonConvert.SerializeObject(rDeviceDataUSBArray.GetData()));
                             break;
                         default:
@@ -559,10 +560,10 @@ namespace POSServer.Servers.WebSocketServer
                 // Parses first so malformed JSON throws here and is reported through the catch
                 // before RegisterDevice runs.
                 JsonConvert.DeserializeObject(data);
-                var result = POSWebService.RegisterDevice(data);
+                var result = ServiceCommand.DeviceRegister(JsonConvert.DeserializeObject<CommonClasses.Devices.POSDeviceDTO>(data));
                 switch (result)
                 {
-                    case Result<DeviceDTO> rDeviceDTO:
+                    case Result<CommonClasses.Devices.POSDeviceDTO> rDeviceDTO:
                         SendAsync(JsonConvert.SerializeObject(rDeviceDTO.GetData()));
                         break;
                     case Result<CommonClasses.Response.HTTPValidationError> rHTTPValidationError:
@@ -615,7 +616,7 @@ namespace POSServer.Servers.WebSocketServer
             try
             {
                 // The message content plays no part; the current configuration is saved as is.
-                var result = POSWebService.SaveConfig();
+                var result = ServiceCommand.SaveConfig();
                 switch (result)
                 {
                     case Result<BaseResponseDTO> rBaseResponseDTO:

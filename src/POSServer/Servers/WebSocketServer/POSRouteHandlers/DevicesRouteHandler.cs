@@ -78,7 +78,7 @@ namespace POSServer.Servers.WebSocketServer.POSRouteHandlers
                 // unknown-result error that includes the serialized result when it is not null.
                 switch (res)
                 {
-                    case CommonClasses.Result<CommonClasses.DeviceDTO[]> r:
+                    case CommonClasses.Result<CommonClasses.Devices.POSDeviceDTO[]> r:
                         response = JsonConvert.SerializeObject(r.GetData());
                         break;
                     case CommonClasses.Result<CommonClasses.Response.HTTPValidationError> r:
