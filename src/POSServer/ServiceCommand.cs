@@ -51,7 +51,7 @@ namespace POSServer
             get
             {
                 lock (drivers)
-                    return storage ??= new DataStorage.DataStorage(Path.Combine(Program.applicationPath, "POSServer.db"));
+                    return storage ??= new DataStorage.DataStorage(Program.applicationPath);
             }
         }
 
