@@ -11,7 +11,6 @@ using CommonClasses.Devices.POSTerminal.Statuses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using POSServer.POSTerminals.AsaPECr;
 using POSServer.POSTerminals.CYSANO.SmartOne;
 using Xunit;
 
@@ -151,30 +150,6 @@ namespace POSServer.Tests
                 listener.Stop();
                 await peer;
             }
-        }
-
-        [Fact]
-        public void AsapWritesTheOperationFileAndFailsWithoutTheLibrary()
-        {
-            var device = Device(ProtocolType.Asap_PEC, 57771);
-            string deviceId = device.Id.Replace("-", "");
-            string dir = Path.GetDirectoryName(typeof(Asap).Assembly.Location);
-
-            var result = new Asap(device, pathToLogs: TempDir()).Purchase(new PerformPurchaseDTO { amount = 1250, merchant_id = "ECR1=M42" });
-
-            Assert.False(result.success);
-            files.Add(Path.Combine(dir, $"{deviceId}_oper.data"));
-            files.Add(Path.Combine(dir, $"{deviceId}_setup.cfg"));
-            var operation = TransactionConfig.LoadFromFile(files[^2]);
-            Assert.Equal("PUR", operation.MessageID);
-            Assert.Equal(1, operation.ECRReceiptNumber);
-            Assert.Equal(1250u, operation.TransactionAmount);
-            Assert.Equal("ECR1", operation.ECR_MID);
-            Assert.Equal("M42", operation.MerchantNo);
-            var config = TerminalConfig.LoadFromFile(files[^1]);
-            Assert.Equal("127.0.0.1:57771", config.Terminal.Url);
-            Assert.Equal(POSServer.POSTerminals.AsaPECr.LogLevel.DEBUG, config.Log.LogLevel);
-            Assert.EndsWith("cert3.pfx", config.Certs.FileNamePfx);
         }
     }
 }

@@ -132,6 +132,9 @@ namespace POSServer.POSTerminals
                                 }
                             }
                         }
+                        // BPOS1_NO_CONFIRM sends no Confirm: the approved purchase is the outcome.
+                        else
+                            task.success = true;
                     }
                     else
                     {
@@ -161,8 +164,8 @@ namespace POSServer.POSTerminals
 
                     }
 
-                    // This covers both the failed purchase and the failed Confirm; on success only
-                    // Confirm or an outer default sets task.success.
+                    // This covers both the failed purchase and the failed Confirm; on success
+                    // task.success is set by Confirm, or directly when no Confirm is sent.
                     if (!resSucc.success)
                     {
                         task.success = false;
