@@ -1,5 +1,7 @@
-// Starts the terminal stand-ins named on the command line, e.g. `privatjson:2000`, and keeps them
-// running until the process is stopped.
+// Starts the terminal stand-ins named on the command line, e.g. `privatjson:2000 ssijson:3000 kkm:4000
+// kkm-dialin:5050 smartone:8888 privatjson-serial`, and keeps them running until the process is stopped.
+// A port of 0 (or none) takes a free one; kkm-dialin takes [host:]port of the server's TCP listener
+// (TcpSocketPort in src/server.json; host 127.0.0.1 when left out).
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -14,13 +16,39 @@ namespace Stubs.Terminals
             foreach (string arg in args.Length > 0 ? args : new[] { "privatjson:2000" })
             {
                 string[] parts = arg.Split(':');
-                int port = parts.Length > 1 ? int.Parse(parts[1]) : 0;
+                int port = parts.Length == 2 ? int.Parse(parts[1]) : 0;
                 switch (parts[0].ToLowerInvariant())
                 {
                     case "privatjson":
                         var terminal = new PrivatJsonTerminal(port);
                         running.Add(terminal);
                         Console.WriteLine($"PrivatJSON terminal stand-in on 127.0.0.1:{terminal.Port}");
+                        break;
+                    case "privatjson-serial":
+                        var serial = new PrivatJsonSerialTerminal();
+                        running.Add(serial);
+                        Console.WriteLine($"PrivatJSON terminal stand-in on serial port {serial.SlavePath}");
+                        break;
+                    case "ssijson":
+                        var ssi = new SsiJsonTerminal(port);
+                        running.Add(ssi);
+                        Console.WriteLine($"SSI JSON terminal stand-in on 127.0.0.1:{ssi.Port}");
+                        break;
+                    case "kkm":
+                        var kkm = new KkmTerminal().Listen(port);
+                        running.Add(kkm);
+                        Console.WriteLine($"KKM 2.0 terminal stand-in on 127.0.0.1:{kkm.Port}");
+                        break;
+                    case "kkm-dialin":
+                        string host = parts.Length > 2 ? parts[1] : "127.0.0.1";
+                        int serverPort = int.Parse(parts.Length > 2 ? parts[2] : parts.Length > 1 ? parts[1] : "5050");
+                        running.Add(new KkmTerminal().DialIn(host, serverPort));
+                        Console.WriteLine($"KKM 2.0 terminal stand-in dialling in to {host}:{serverPort}");
+                        break;
+                    case "smartone":
+                        var smartOne = new SmartOneTerminal(port);
+                        running.Add(smartOne);
+                        Console.WriteLine($"SmartOne terminal stand-in on http://127.0.0.1:{smartOne.Port}/");
                         break;
                     default:
                         Console.Error.WriteLine($"Unknown stand-in '{parts[0]}'");
