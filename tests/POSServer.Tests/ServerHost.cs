@@ -18,10 +18,20 @@ namespace POSServer.Tests
         public HttpClient Http { get; }
         public IWebHost Host { get; }
         public int TcpPort { get; }
+        public string DevicesFile { get; }
 
-        public ServerHost()
+        /// <summary>
+        /// devicesFile: the device registry file to load (a restart passes the same file again); by default a new empty one.
+        /// </summary>
+        public ServerHost() : this(null)
+        {
+        }
+
+        public ServerHost(string devicesFile)
         {
             Assert.True(Program.Initialize(new string[0]));
+            DevicesFile = devicesFile ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"pos_devices_{Guid.NewGuid():N}.json");
+            Program.POSDevicesConfig = new POSDevicesConfig(DevicesFile);
             TcpPort = FreePort();
             Program.POSConfig.TcpSocketPort = (uint)TcpPort;
             Url = $"http://127.0.0.1:{FreePort()}";
