@@ -27,7 +27,7 @@ namespace POSServer.Tests
         {
         }
 
-        public ServerHost(string devicesFile)
+        internal ServerHost(string devicesFile)
         {
             Assert.True(Program.Initialize(new string[0]));
             DevicesFile = devicesFile ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"pos_devices_{Guid.NewGuid():N}.json");
