@@ -7,6 +7,7 @@ using System.Text;
 using CommonClasses;
 using CommonClasses.AppEnvironment;
 using CommonClasses.Consts;
+using CommonClasses.Localization;
 using CommonClasses.Logger;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Hosting;
@@ -29,6 +30,11 @@ namespace POSServer
         /// Days the drivers keep their log files.
         /// </summary>
         public uint limitDaysLogs { get; set; } = 30;
+
+        /// <summary>
+        /// Address of the driver update server (--loaddriver); empty: the server the code names.
+        /// </summary>
+        public string UpdateServer { get; set; } = string.Empty;
     }
 
     /// <summary>
@@ -87,7 +93,41 @@ namespace POSServer
             if (File.Exists(fileConfig))
                 POSConfig = JsonConvert.DeserializeObject<ServerConfig>(File.ReadAllText(fileConfig)) ?? new ServerConfig();
             POSDevicesConfig = new POSDevicesConfig(Path.Combine(applicationPath, "pos_devices.json"));
+            ApplyLaunchOptions(options, args);
             return true;
+        }
+
+        /// <summary>
+        /// The launch options that act at start: the language of the answers, the autostart entry, the protocol drivers
+        /// and the USB terminal drivers to install. The server starts after them.
+        /// </summary>
+        private static void ApplyLaunchOptions(AppLaunchOptions options, string[] args)
+        {
+            CommonClasses.ExceptionExtension.LanguageCode = Servers.WebSocketServer.WebSocketHandler.Language =
+                string.Equals(options.CurrentLang, "en", StringComparison.OrdinalIgnoreCase) ? Language.En : Language.Uk;
+
+            OSType typeOS = OperatingSystem.IsWindows() ? OSType.Win : OperatingSystem.IsLinux() ? OSType.Linux : OperatingSystem.IsMacOS() ? OSType.Mac : OSType.Unknown;
+            // The default level (None) would remove the entries on every start, so only a level given on the command line is applied.
+            if (args.Contains("--startup", StringComparer.OrdinalIgnoreCase))
+                ControlStartUp.SetStartUp(options.StartupLevel, typeOS);
+            new AppStartupSettings().Initialize(typeOS);
+            Log.Information($"Startup for all users: {AppStartupSettings.StartupForAllUsers}, for current user: {AppStartupSettings.StartupForCurrentUser}");
+
+            if (options.InstallProtocolDriver)
+                foreach (ProtocolType protocol in Enum.GetValues<ProtocolType>())
+                {
+                    Result result = ServiceCommand.DriverProtocolInstall(protocol);
+                    Log.Information($"Install protocol driver {protocol} > {(result.Success ? "Ok" : JsonConvert.SerializeObject(result))}");
+                }
+
+            // A list such as "0B00/0080,1234/5678".
+            foreach (string vidPid in (options.Drivers_VID_PID ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] ids = vidPid.Split('/', ':');
+                bool installed = ids.Length == 2 && CommonClasses.Drivers.POSTerminals.DownloadAndInstallDeviceDriver(ids[0], ids[1],
+                    System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString(), POSConfig.UpdateServer).Result;
+                Log.Information($"Install driver {vidPid} > {installed}");
+            }
         }
 
         /// <summary>

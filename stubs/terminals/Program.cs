@@ -1,9 +1,11 @@
 // Starts the terminal stand-ins named on the command line, e.g. `privatjson:2000 ssijson:3000 kkm:4000
 // kkm-dialin:5050 smartone:8888 privatjson-serial`, and keeps them running until the process is stopped.
 // A port of 0 (or none) takes a free one; kkm-dialin takes [host:]port of the server's TCP listener
-// (TcpSocketPort in src/server.json; host 127.0.0.1 when left out).
+// (TcpSocketPort in src/server.json; host 127.0.0.1 when left out); update:port:VID/PID,... is the driver
+// update server (UpdateServer in src/server.json points the program at it).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 
 namespace Stubs.Terminals
@@ -49,6 +51,12 @@ namespace Stubs.Terminals
                         var smartOne = new SmartOneTerminal(port);
                         running.Add(smartOne);
                         Console.WriteLine($"SmartOne terminal stand-in on http://127.0.0.1:{smartOne.Port}/");
+                        break;
+                    case "update":
+                        // update:port:VID/PID,VID/PID
+                        var update = new UpdateServer(int.Parse(parts[1]), Path.Combine(Path.GetTempPath(), "posserver-update"), parts.Length > 2 ? parts[2].Split(',') : Array.Empty<string>());
+                        running.Add(update);
+                        Console.WriteLine($"Driver update server stand-in on http://127.0.0.1:{update.Port}/ (installs logged in {update.InstalledLog})");
                         break;
                     default:
                         Console.Error.WriteLine($"Unknown stand-in '{parts[0]}'");

@@ -1,6 +1,5 @@
 using System;
 
-using CommonClasses.StaticClasses;
 using Serilog;
 
 namespace CommonClasses.Drivers {
@@ -107,7 +106,7 @@ namespace CommonClasses.Drivers {
             banks _bank = banks.none;
             switch (deviceType)
             {
-                case DeviceType.privat:
+                case DeviceType.privatbank:
                     _bank = banks.privat_bank;
                     break;
                 case DeviceType.oschadbank:

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Serilog;
 
 using CommonClasses.Routes;
-using CommonClasses.SecurityBlocking.Crypto;
 
 using CommonClasses.Drivers.Protocol;
 using CommonClasses.SwaggerSchemas.Devices.POS;
@@ -15,7 +14,7 @@ namespace CommonClasses.Drivers
 {
     public static class POSTerminals
     {
-        public static async Task<bool> DownloadAndInstallDeviceDriver(string idVendor, string idProduct, string archOS)
+        public static async Task<bool> DownloadAndInstallDeviceDriver(string idVendor, string idProduct, string archOS, string updateServer = null)
         {
             // 1. Загрузить инструкцию с сервера и инсталлировать/обновить драйвер если нужно
             int result = 1;
@@ -25,7 +24,10 @@ namespace CommonClasses.Drivers
                 server = "api.pos-updates.example",
                 service = "update-service"
             };
-            route.CreateClient();
+            if (string.IsNullOrWhiteSpace(updateServer))
+                route.CreateClient();
+            else
+                route.CreateClient(updateServer);
 
             try
             {

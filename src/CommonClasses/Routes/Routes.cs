@@ -99,7 +99,7 @@ namespace CommonClasses.Routes
             if (_client == null)
                 throw new Exception("Error initialization connect to server");
 
-            Serilog.Log.Information($"DownloadData > {_client.BaseUrl}/{service}/{apiVersion}/{path}");
+            Serilog.Log.Information($"DownloadData > {_client.Options.BaseUrl}/{service}/{apiVersion}/{path}");
 
             var request = new RestRequest($"{service}/{apiVersion}/{path}", Method.Get);
 

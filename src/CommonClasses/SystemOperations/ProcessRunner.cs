@@ -1,4 +1,6 @@
+using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
 
 namespace CommonClasses.SystemOperations.Process
@@ -13,6 +15,9 @@ namespace CommonClasses.SystemOperations.Process
         /// </summary>
         public async Task<int> StartProcess(string file, string args, bool wait)
         {
+            // A downloaded installer is run as a program, which needs the execute right outside Windows.
+            if (!OperatingSystem.IsWindows() && File.Exists(file))
+                File.SetUnixFileMode(file, File.GetUnixFileMode(file) | UnixFileMode.UserExecute);
             using var process = System.Diagnostics.Process.Start(new ProcessStartInfo(file, args ?? "") { UseShellExecute = false });
             if (!wait)
                 return 0;

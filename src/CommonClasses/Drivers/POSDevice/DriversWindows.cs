@@ -70,7 +70,7 @@ namespace CommonClasses.Drivers.POSDevice
             }
         }
 
-        public static List<USBDeviceCheckResult> USBDevicesCheck(Terminals terminals) {
+        public static List<USBDeviceCheckResult> USBDevicesCheck(TerminalsData.Terminals terminals) {
 
             List<USBDeviceCheckResult> resultList = new List<USBDeviceCheckResult>();
 
@@ -93,13 +93,13 @@ namespace CommonClasses.Drivers.POSDevice
                         
                         if (hardwareIdValue is string _hardwareIdValue)
                         {
-                            Terminals.GetVidPidFromHardwareId(_hardwareIdValue, out VID_Value, out PID_Value);
+                            TerminalsData.Terminals.GetVidPidFromHardwareId(_hardwareIdValue, out VID_Value, out PID_Value);
                         }
                         else if (hardwareIdValue is string[] _hardwareIdValueAsArray)
                         {
                             if (_hardwareIdValueAsArray.Length > 0)
                             {
-                                Terminals.GetVidPidFromHardwareId(_hardwareIdValueAsArray[0], out VID_Value, out PID_Value);
+                                TerminalsData.Terminals.GetVidPidFromHardwareId(_hardwareIdValueAsArray[0], out VID_Value, out PID_Value);
                             }
                         }
 
