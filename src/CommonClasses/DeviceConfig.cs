@@ -80,7 +80,7 @@ namespace CommonClasses
                                     // Entries without a configured protocol get the default
                                     // protocol for their model, after the legacy model rename
                                     // above.
-                                    if (t.protocol == Protocol.NOT_CONFIGURED) t.protocol = Terminals.Terminals.GetProtocolType(t.model);
+                                    if (t.protocol == ProtocolType.None) t.protocol = Terminals.Terminals.GetProtocolType(t.model);
 
                                     // Duplicate ids in the file collapse to the last entry.
                                     this.Add(t.id, t);
