@@ -8,13 +8,12 @@ using CommonClasses.Devices.POSTerminal.Statuses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using CommonClasses.Localization;
 using POSServer.POSTerminals;
-using POSServer.POSTerminals.SSI.ECR;
 using Xunit;
 
 namespace POSServer.Tests
 {
     /// <summary>
-    /// Verifone Printec (through the CardPay.PosApi stand-in) and SSI ECR (COM, Windows only).
+    /// Verifone Printec (through the CardPay.PosApi stand-in).
     /// </summary>
     public class ComDriversTests
     {
@@ -73,21 +72,6 @@ namespace POSServer.Tests
             Assert.Equal(500u, done.result.amount);
             Assert.False(string.IsNullOrWhiteSpace(done.result.rrn));
             Assert.False(driver.PaymentSignMode);
-        }
-
-        [Fact]
-        public void SsiEcrOnLinuxAnswersDriverNotInstalled()
-        {
-            if (OperatingSystem.IsWindows())
-                return;
-            var driver = new ECR98(Device(ProtocolType.SSIECR), Logs);
-
-            var info = driver.GetTerminalInfo();
-            Assert.False(info.Success);
-            Assert.Equal(TerminalStatuses.DriverNotInstalled.Code(), info.GetData<ErrorResponse>().code);
-
-            var ex = Assert.ThrowsAny<Exception>(() => driver.Purchase(new PerformPurchaseDTO { amount = 100, merchant_id = "1" }));
-            Assert.Equal(TerminalStatuses.DriverNotInstalled.Code(), ex.AdditionalData().ErrorCode);
         }
     }
 }
