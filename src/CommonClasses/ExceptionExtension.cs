@@ -142,6 +142,15 @@ namespace CommonClasses
             var ad = status.AdditionalData(error);
             return new ServiceCommandsExceptions(ad.ErrorCode, ad.ErrorMessage, ad.ErrorDescription);
         }
+
+        /// <summary>
+        /// The same for a scale status, with its code and texts (the scale drivers).
+        /// </summary>
+        public static ServiceCommandsExceptions GetServiceCommandException(POSServer.ScalesServer.ScaleStatuses status, string error = null)
+        {
+            var se = POSServer.ScalesServer.Exceptions.ExceptionExtensions.ToScaleException(status, error);
+            return new ServiceCommandsExceptions(se.ErrorCode, se.ErrorMessage, se.ErrorDescription);
+        }
     }
 
     internal class ExceptionAdditionalData

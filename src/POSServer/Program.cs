@@ -7,10 +7,12 @@ using System.Text;
 using CommonClasses;
 using CommonClasses.AppEnvironment;
 using CommonClasses.Consts;
+using CommonClasses.Devices;
 using CommonClasses.Logger;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json;
+using POSServer.ScalesServer.Configs;
 using Serilog;
 
 namespace POSServer
@@ -45,6 +47,7 @@ namespace POSServer
         public static AppSettings settings = new AppSettings();
         public static ServerConfig POSConfig = new ServerConfig();
         public static POSDevicesConfig POSDevicesConfig;
+        public static Dictionary<DeviceCategory, ScaleDevicesConfig> ScalesDevicesConfig = new Dictionary<DeviceCategory, ScaleDevicesConfig>();
         public static SocketDeviceClients socketDeviceClients = new SocketDeviceClients();
 
         public static void Main(string[] args)
@@ -87,6 +90,7 @@ namespace POSServer
             if (File.Exists(fileConfig))
                 POSConfig = JsonConvert.DeserializeObject<ServerConfig>(File.ReadAllText(fileConfig)) ?? new ServerConfig();
             POSDevicesConfig = new POSDevicesConfig(Path.Combine(applicationPath, "pos_devices.json"));
+            ScalesDevicesConfig[DeviceCategory.Scale] = new ScaleDevicesConfig(Path.Combine(applicationPath, "scale_devices.json"));
             return true;
         }
 

@@ -1,7 +1,8 @@
 // Starts the terminal stand-ins named on the command line, e.g. `privatjson:2000 ssijson:3000 kkm:4000
-// kkm-dialin:5050 smartone:8888 privatjson-serial`, and keeps them running until the process is stopped.
-// A port of 0 (or none) takes a free one; kkm-dialin takes [host:]port of the server's TCP listener
-// (TcpSocketPort in src/server.json; host 127.0.0.1 when left out).
+// kkm-dialin:5050 smartone:8888 privatjson-serial cas-ap:101 mtte:102`, and keeps them running until the
+// process is stopped. A port of 0 (or none) takes a free one; kkm-dialin takes [host:]port of the server's
+// TCP listener (TcpSocketPort in src/server.json; host 127.0.0.1 when left out); the scales take the COM
+// number they link in the working directory, where the server must run.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -49,6 +50,14 @@ namespace Stubs.Terminals
                         var smartOne = new SmartOneTerminal(port);
                         running.Add(smartOne);
                         Console.WriteLine($"SmartOne terminal stand-in on http://127.0.0.1:{smartOne.Port}/");
+                        break;
+                    case "cas-ap":
+                    case "mtte":
+                        SerialScale scale = parts[0].ToLowerInvariant() == "cas-ap" ? new CasApScale((uint)port) : new MettlerToledoTigerEScale((uint)port);
+                        scale.Weight = 1234;
+                        scale.Price = 2550;
+                        running.Add(scale);
+                        Console.WriteLine($"{parts[0]} scale stand-in on {scale.PortLink} (port {scale.Port}), 1.234 kg at 25.50");
                         break;
                     default:
                         Console.Error.WriteLine($"Unknown stand-in '{parts[0]}'");

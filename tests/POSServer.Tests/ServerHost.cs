@@ -19,19 +19,22 @@ namespace POSServer.Tests
         public IWebHost Host { get; }
         public int TcpPort { get; }
         public string DevicesFile { get; }
+        public string ScalesFile { get; }
 
         /// <summary>
-        /// devicesFile: the device registry file to load (a restart passes the same file again); by default a new empty one.
+        /// devicesFile, scalesFile: the POS and scale registry files to load (a restart passes the same files again); by default new empty ones.
         /// </summary>
         public ServerHost() : this(null)
         {
         }
 
-        internal ServerHost(string devicesFile)
+        internal ServerHost(string devicesFile, string scalesFile = null)
         {
             Assert.True(Program.Initialize(new string[0]));
             DevicesFile = devicesFile ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"pos_devices_{Guid.NewGuid():N}.json");
             Program.POSDevicesConfig = new POSDevicesConfig(DevicesFile);
+            ScalesFile = scalesFile ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"scale_devices_{Guid.NewGuid():N}.json");
+            Program.ScalesDevicesConfig[CommonClasses.Devices.DeviceCategory.Scale] = new ScalesServer.Configs.ScaleDevicesConfig(ScalesFile);
             TcpPort = FreePort();
             Program.POSConfig.TcpSocketPort = (uint)TcpPort;
             Url = $"http://127.0.0.1:{FreePort()}";

@@ -3,6 +3,7 @@ namespace CommonClasses.Devices
 	/// <summary>
 	/// DeviceCategory is get-only, so each implementation fixes its own category.
 	/// </summary>
+	[Newtonsoft.Json.JsonConverter(typeof(DeviceJsonConverter))]
 	public interface IDevice
 	{
 		string Id { get; set; }

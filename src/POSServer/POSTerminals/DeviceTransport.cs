@@ -1,3 +1,5 @@
+// The scale drivers call this class DeviceManager.
+global using DeviceManager = POSServer.POSTerminals.DeviceTransport;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -9,6 +11,7 @@ using CommonClasses.Devices.POSTerminal.Statuses;
 using CommonClasses.Devices.Transport;
 using CommonClasses.Devices.Transport.ConnectProperties;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
+using CommonClasses.ScalesServer.Devices.ConnectProperties;
 using Newtonsoft.Json;
 using Serilog;
 
@@ -53,6 +56,12 @@ namespace POSServer.POSTerminals
                 case LinuxRS232ConnectPropertiesPOS linuxRs232:
                     _transport = new RS232Transport(linuxRs232.Port, (int)linuxRs232.Baudrate, 120_000, logger);
                     break;
+                case ScaleRS232 scaleRs232:
+                    _transport = new RS232Transport($"COM{scaleRs232.port}", (int)scaleRs232.baudrate, 120_000, logger);
+                    break;
+                case ScaleTCP scaleTcp:
+                    _transport = new TCPTransport(scaleTcp.host, (int)scaleTcp.port, logger);
+                    break;
                 default:
                     throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.ArgumentError, JsonConvert.SerializeObject(properties));
             }
@@ -74,6 +83,16 @@ namespace POSServer.POSTerminals
         /// The last failure of this link: a failed read or write here, or else the transport's own.
         /// </summary>
         public Exception Exception => _exception ?? _transport.Exception;
+
+        /// <summary>
+        /// The message of Exception; null when there was no failure.
+        /// </summary>
+        public string Error => Exception?.Message;
+
+        public string GetConnectionPath()
+        {
+            return _transport.GetConnectionPath();
+        }
 
         public int InBufferBytesCount => _transport.InBufferBytesCount;
 
@@ -148,7 +167,7 @@ namespace POSServer.POSTerminals
         /// length bytes, or null when nothing arrived. A failed read is kept in Exception and ends
         /// the wait.
         /// </summary>
-        public byte[] ReadData(int length, int timeoutSeconds)
+        public byte[] ReadData(int length, int timeoutSeconds = WaitAnswerSeconds)
         {
             var data = new List<byte>(length);
             var deadline = DateTime.Now.AddSeconds(timeoutSeconds);

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
+using CommonClasses.Devices.StatusesAttribute;
 
 namespace POSServer.ScalesServer
 {

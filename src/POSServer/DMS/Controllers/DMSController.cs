@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using POSServer.ScalesServer;
 using POSServer.ScalesServer.Controllers;
-using POSServer.ScalesServer.Models;
 using Serilog;
 using Swashbuckle.AspNetCore.Annotations;
 using System;
@@ -174,7 +173,7 @@ namespace POSServer.DMS.Controllers
             catch (Exception ex)
             {
                 var exAdditional = ex.AdditionalData();
-                result = Result.Fail<ErrorResponse>(new() { success = false, code = exAdditional.ErrorCode, description = exAdditional.ErrorMessage, error = exAdditional.ErrorDescription });
+                result = Result.Fail<ErrorResponse>(new ErrorResponse() { success = false, code = exAdditional.ErrorCode, description = exAdditional.ErrorMessage, error = exAdditional.ErrorDescription });
             }
 
             if (!result.Success)
@@ -247,7 +246,7 @@ namespace POSServer.DMS.Controllers
                 }), 200);
         }
 
-        [HttpPost("saveconfig")]
+        [HttpGet("saveconfig")]
         [ApiExplorerSettings(IgnoreApi = true)]
         public async Task SaveConfigWebsocket()
         {
@@ -276,8 +275,8 @@ namespace POSServer.DMS.Controllers
                 return;
             }
 
-            // Shares the POST route with SaveConfig; the IgnoreApi flag only hides it from Swagger
-            // and does not change routing.
+            // Only GET reaches this action, so this save branch does not run; a plain GET gets the
+            // not-found error body above.
             if (!ServiceCommand.SaveConfig().Success || !Program.ScalesDevicesConfig[DeviceCategory.Scale].SaveConfig(null))
             {
                 List<ValidationError> validationErrors = new List<ValidationError>();

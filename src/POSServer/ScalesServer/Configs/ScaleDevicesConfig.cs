@@ -2,7 +2,6 @@ using CommonClasses.ScalesServer.Devices;
 using CommonClasses.Serialization;
 using Newtonsoft.Json;
 using POSServer.ScalesServer.Exceptions;
-using Schemas.Response.Exceptions;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -54,9 +53,9 @@ namespace POSServer.ScalesServer.Configs
         }
 
         public ScaleDevicesConfig(string fname) {
-            // Leaves the list null if the file is missing or unreadable, since the field
-            // initializer runs but LoadConfig keeps it only on success... the initializer keeps an
-            // empty list in that case.
+            // The file is remembered even when it is missing or unreadable, so that SaveConfig
+            // creates it; the list then stays empty.
+            fileConfig = fname;
             LoadConfig(fname);
         }
 

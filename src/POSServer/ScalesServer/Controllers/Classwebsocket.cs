@@ -1,42 +1,25 @@
-using Exceptions;
-using Helpers;
 using Newtonsoft.Json;
 using POSServer.ScalesServer.Exceptions;
-using POSServer.ScalesServer.Models.MT.TigerE;
-using POSServer.ScalesServer.Models.MT.TOLEDO9091;
-using POSServer.ScalesServer.Models.Serial;
-using POSServer.ScalesServer.Protocols.MT.TigerE;
-using POSServer.ScalesServer.Protocols.MT.TOLEDO;
 using POSServer.ScalesServer.Schemas.Request;
-using POSServer.ScalesServer.Service.SerialPorts;
-using POSServer.ScalesServer.Service;
 using Serilog;
 using System;
 using System.Data;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using CommonClasses.ScalesServer.Response.Backward;
 using POSServer.ScalesServer.Schemas.Response;
-using ScalesServer.Helpers;
-using static ScalesServer.Helpers.Sqlite;
-using ScalesServer.Helpers.PosNet;
 using System.Runtime;
 using POSServer.ScalesServer.Protocols;
 using POSServer.ScalesServer.Protocols.Obrilia;
-using POSServer.ScalesServer.Protocols.Optima;
-using POSServer.ScalesServer.Protocols.DIGI;
 using CommonClasses.Serialization;
 using Microsoft.AspNetCore.Http;
 using CommonClasses.ScalesServer.Devices;
 using POSServer.ScalesServer.Interfaces;
 using POSServer.ScalesServer.Configs;
 using CommonClasses;
-using POSServer.ScalesServer.Responses;
 
 namespace POSServer.ScalesServer.Controllers
 {
@@ -245,14 +228,13 @@ namespace POSServer.ScalesServer.Controllers
             {
                 if(handler == null)
                 {
-                    handler = new MettlerToledoTigerE(_deviceDTO);
+                    handler = ServiceCommands.CreateDriver(_deviceDTO);
                 }
                 else
                 {
-                    // The reading is fetched by device Id through ServiceCommands rather than
-                    // through the handler field, which here only marks that the session is
-                    // initialised.
-                    CommonClasses.Result model = ServiceCommands.GetWeight(_deviceDTO.Id);
+                    // The same driver reads every tick with the client's last request, so it
+                    // remembers the price already sent to the scale.
+                    CommonClasses.Result model = handler.GetWeight(weightRequest);
                     SendAsync(_socket, model);
                 }
             }
@@ -279,12 +261,12 @@ namespace POSServer.ScalesServer.Controllers
         public static async Task HandleWebSocketCommunication(WebSocket webSocket)
         {
             var cts = new CancellationTokenSource();
-            // The device is passed as null, so this loop reads whatever CasAp provides without a
-            // registered device.
-            CasAp handler = new CasAp((ScaleDeviceDTO)null);
 
             try
             {
+                // No device is known on these routes: the driver refuses the null device, and
+                // the client gets that error below.
+                CasAp handler = new CasAp((ScaleDeviceDTO)null);
                 while (webSocket.State == WebSocketState.Open)
                 {
                     try

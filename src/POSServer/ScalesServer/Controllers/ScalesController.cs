@@ -19,17 +19,14 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Swashbuckle.AspNetCore.Annotations;
-using static POSServer.Schemas.ResponseServer;
 using POSServer.Controllers;
 using POSServer.ScalesServer.Schemas.Response;
 using Serilog;
 using RestSharp;
 using System.Collections.Concurrent;
 using CommonClasses.Devices.Scale;
-using POSServer.Schemas.DeviceScales;
 using System.Net;
 using System.Text;
-using CommonClasses.Devices.POS;
 using POSServer.ScalesServer;
 
 namespace POSServer.ScalesServer.Controllers
@@ -149,13 +146,13 @@ namespace POSServer.ScalesServer.Controllers
                     var ID = string.IsNullOrWhiteSpace(ProcessId) ? CommonClasses.ConnectionContext.ConnectionId : ProcessId;
 
                     // Registering ties the search to the client's abort token, so a dropped
-                    // request cancels it; disposing the source at the end of the using block
-                    // releases it.
+                    // request cancels it; at the end the id is removed, so it can be used again.
                     using (var cts = CommonClasses.TaskProcessManager.TaskProcessManager.Register(ID, cancel_tokken))
                     {
                         // Caps one search at 30 seconds even if the client stays connected.
                         cts.CancelAfter(TimeSpan.FromSeconds(30));
-                        await PrepareData.SetResponse(Controllers.ServiceCommands.SearchScales(queryParams, cts), HttpContext, "ua");
+                        await PrepareData.SetResponse(ServiceCommands.SearchScales(queryParams, cts), HttpContext, "ua");
+                        CommonClasses.TaskProcessManager.TaskProcessManager.Remove(ID);
                     }
                 }
             }

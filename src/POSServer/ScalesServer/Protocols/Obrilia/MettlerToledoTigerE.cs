@@ -9,6 +9,7 @@ namespace POSServer.ScalesServer.Protocols.Obrilia
     using POSServer.ScalesServer.Interfaces;
     using POSServer.ScalesServer.Schemas.Request;
     using POSServer.ScalesServer.Schemas.Response;
+    using BaseResponseDTO = POSServer.ScalesServer.Schemas.Response.BaseResponseDTO;
     using System;
     using System.IO.Ports;
     using System.Linq;
