@@ -125,7 +125,7 @@ namespace POSServer.Controllers
             return Ok("This is an HTTP GET request");
         }
 
-        [Route("/api/test"), HttpGet]
+        [Route("/api/test"), HttpGet, WebSocketRequest]
         [ApiExplorerSettings(IgnoreApi = true)]
         public async Task TestWebSocket()
         {
