@@ -28,7 +28,7 @@ namespace CommonClasses
         public uint discount { get; set; }
         public string merchant_id { get; set; }
         public string rrn { get; set; }
-        public string invoicenum { get; set; }
+        public string invoicenum { get; set; } = string.Empty;
         public string auth_code { get; set; }
         public bool RequireAck { get; set; }
     }

@@ -29,6 +29,8 @@ namespace POSServer
             ConnectionContext.DeviceId = match.Success ? match.Groups["id"].Value : context.Request.Query["deviceId"].ToString();
 
             Log.Information($"{context.Request.Method} {context.Request.Path}{context.Request.QueryString} from {context.Connection.RemoteIpAddress}");
+            // The body stays readable after model binding, for the validation filter.
+            context.Request.EnableBuffering();
             await _next(context);
             Log.Information($"{context.Request.Method} {context.Request.Path} -> {context.Response.StatusCode}");
         }
