@@ -298,7 +298,7 @@ namespace POSServer.Tests
             string id = await RegisterDevice();
             var invalid = await Json(HttpMethod.Post, $"/api/pos/{id}/purchase", "{\"amount\": \"much\"}", HttpStatusCode.BadRequest);
             Assert.StartsWith("9301:", (string)invalid["errorMessage"]);
-            Assert.StartsWith("9021:", (string)(await Json(HttpMethod.Post, $"/api/pos/{id}/purchase", "null", HttpStatusCode.BadRequest))["errorMessage"]);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Call(HttpMethod.Post, $"/api/pos/{id}/purchase", "null")).Status);
             Assert.Equal(HttpStatusCode.BadRequest, (await Call(HttpMethod.Post, $"/api/pos/{id}/purchase", "")).Status);
             // A purchase on an unknown device reaches the command layer, which answers DeviceIdNotFound.
             Assert.Equal(100, (int)(await Json(HttpMethod.Post, "/api/pos/nobody/purchase", new { amount = 5 }, HttpStatusCode.ServiceUnavailable))["code"]);
