@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -40,13 +39,13 @@ namespace Stubs.Terminals
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         private readonly List<Transaction> _journal = new List<Transaction>();
         private readonly Dictionary<string, string> _merchants;
-        private TcpListener _listener;
+        private LoopbackListener _listener;
         private TcpClient _dialled;
         private uint _session;
         private uint _cheque;
         private ulong _rrn = 600000000000;
 
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+        public int Port => _listener.Port;
         public string TerminalId { get; } = "KK" + Environment.ProcessId.ToString("D6");
 
         static KkmTerminal()
@@ -65,18 +64,7 @@ namespace Stubs.Terminals
         /// </summary>
         public KkmTerminal Listen(int port = 0)
         {
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (!_stop.IsCancellationRequested)
-                {
-                    TcpClient client;
-                    try { client = await _listener.AcceptTcpClientAsync(_stop.Token); }
-                    catch (Exception) { return; }
-                    _ = Task.Run(() => { using (client) Serve(client.GetStream()); });
-                }
-            });
+            _listener = new LoopbackListener(port, Serve);
             return this;
         }
 
@@ -224,7 +212,7 @@ namespace Stubs.Terminals
         public void Dispose()
         {
             _stop.Cancel();
-            _listener?.Stop();
+            _listener?.Dispose();
             _dialled?.Dispose();
         }
     }

@@ -6,11 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -27,64 +23,51 @@ namespace Stubs.Terminals
             public string Type;
         }
 
-        private readonly TcpListener _listener;
-        private readonly CancellationTokenSource _stop = new CancellationTokenSource();
+        private readonly LoopbackListener _listener;
         private readonly List<Transaction> _journal = new List<Transaction>();
         private readonly Dictionary<string, string> _merchants;
         private ulong _rrn = 400000000000;
         private uint _invoice;
         private string _lastSettlement = "";
 
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+        public int Port => _listener.Port;
         public string TerminalId { get; } = "PB" + Environment.ProcessId.ToString("D6");
 
         public PrivatJsonTerminal(int port = 0, Dictionary<string, string> merchants = null)
         {
             _merchants = merchants ?? new Dictionary<string, string> { ["1"] = "Shop", ["2"] = "Cafe" };
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            _ = Task.Run(AcceptLoop);
+            _listener = new LoopbackListener(port, Serve);
         }
 
-        private async Task AcceptLoop()
+        private void Serve(Stream stream)
         {
-            while (!_stop.IsCancellationRequested)
+            var request = new MemoryStream();
+            var buffer = new byte[4096];
+            try
             {
-                TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(_stop.Token); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(client));
+                int read;
+                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    Receive(request, buffer, read, reply => stream.Write(reply, 0, reply.Length));
             }
+            catch (IOException) { }
         }
 
-        private void Serve(TcpClient client)
+        /// <summary>
+        /// Adds count bytes of buffer to request and answers each request it completes (NUL-terminated) through write.
+        /// </summary>
+        public void Receive(MemoryStream request, byte[] buffer, int count, Action<byte[]> write)
         {
-            using (client)
-            using (NetworkStream stream = client.GetStream())
+            for (int i = 0; i < count; i++)
             {
-                var request = new MemoryStream();
-                var buffer = new byte[4096];
-                try
+                if (buffer[i] != 0)
                 {
-                    int read;
-                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                    {
-                        for (int i = 0; i < read; i++)
-                        {
-                            if (buffer[i] != 0)
-                            {
-                                request.WriteByte(buffer[i]);
-                                continue;
-                            }
-                            if (request.Length == 0)
-                                continue;
-                            byte[] reply = Encoding.UTF8.GetBytes(Answer(Encoding.UTF8.GetString(request.ToArray())) + "\0");
-                            stream.Write(reply, 0, reply.Length);
-                            request.SetLength(0);
-                        }
-                    }
+                    request.WriteByte(buffer[i]);
+                    continue;
                 }
-                catch (IOException) { }
+                if (request.Length == 0)
+                    continue;
+                write(Encoding.UTF8.GetBytes(Answer(Encoding.UTF8.GetString(request.ToArray())) + "\0"));
+                request.SetLength(0);
             }
         }
 
@@ -196,10 +179,6 @@ namespace Stubs.Terminals
             reply["receipt"] = $"{TerminalId} #{txn.Invoice} {reply["amount"]}";
         }
 
-        public void Dispose()
-        {
-            _stop.Cancel();
-            _listener.Stop();
-        }
+        public void Dispose() => _listener.Dispose();
     }
 }

@@ -7,45 +7,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Stubs.Terminals
 {
     public abstract class SerialScale : IDisposable
     {
-        private const int O_RDWR = 2, O_NOCTTY = 0x100, TCSANOW = 0;
-        private const short POLLIN = 1;
-        private const ulong TIOCNXCL = 0x540D;
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct PollFd
-        {
-            public int fd;
-            public short events;
-            public short revents;
-        }
-
-        [DllImport("libc", SetLastError = true)] private static extern int posix_openpt(int flags);
-        [DllImport("libc", SetLastError = true)] private static extern int grantpt(int fd);
-        [DllImport("libc", SetLastError = true)] private static extern int unlockpt(int fd);
-        [DllImport("libc", SetLastError = true)] private static extern int ptsname_r(int fd, byte[] buf, IntPtr buflen);
-        [DllImport("libc", SetLastError = true)] private static extern int open(string path, int flags);
-        [DllImport("libc", SetLastError = true)] private static extern int close(int fd);
-        [DllImport("libc", SetLastError = true)] private static extern IntPtr read(int fd, byte[] buf, IntPtr count);
-        [DllImport("libc", SetLastError = true)] private static extern IntPtr write(int fd, byte[] buf, IntPtr count);
-        [DllImport("libc", SetLastError = true)] private static extern int poll(ref PollFd fds, uint nfds, int timeout);
-        [DllImport("libc", SetLastError = true)] private static extern int ioctl(int fd, ulong request);
-        [DllImport("libc", SetLastError = true)] private static extern int tcgetattr(int fd, byte[] termios);
-        [DllImport("libc")] private static extern void cfmakeraw(byte[] termios);
-        [DllImport("libc", SetLastError = true)] private static extern int tcsetattr(int fd, int actions, byte[] termios);
-
-        private readonly int _master;
-        private readonly int _slave;
+        private readonly PseudoTerminal _pty;
         private readonly List<byte> _input = new List<byte>();
-        private volatile bool _stop;
 
         /// <summary>
         /// The port number to register the scale with ("port" of its properties).
@@ -75,39 +44,13 @@ namespace Stubs.Terminals
             Port = port > 0 ? port : Enumerable.Range(100, 1000).Select(n => (uint)n).First(n => !File.Exists(Path.Combine(directory, $"COM{n}")));
             PortLink = Path.Combine(directory, $"COM{Port}");
 
-            _master = posix_openpt(O_RDWR | O_NOCTTY);
-            if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0)
-                throw new IOException($"No pseudo-terminal: errno {Marshal.GetLastWin32Error()}");
-            var name = new byte[128];
-            ptsname_r(_master, name, (IntPtr)name.Length);
-            string slavePath = Encoding.ASCII.GetString(name, 0, Array.IndexOf(name, (byte)0));
-            // The slave stays open here as well, so the line keeps its settings and the master sees no
-            // hang-up each time the driver closes the port.
-            _slave = open(slavePath, O_RDWR | O_NOCTTY);
-            var termios = new byte[256];
-            tcgetattr(_slave, termios);
-            cfmakeraw(termios);
-            tcsetattr(_slave, TCSANOW, termios);
-            File.Delete(PortLink);
-            File.CreateSymbolicLink(PortLink, slavePath);
-            Task.Run(Serve);
-        }
-
-        private void Serve()
-        {
-            var buffer = new byte[4096];
-            var fd = new PollFd { fd = _master, events = POLLIN };
-            while (!_stop)
+            _pty = new PseudoTerminal((buffer, count) =>
             {
-                fd.revents = 0;
-                if (poll(ref fd, 1, 200) <= 0 || (fd.revents & POLLIN) == 0)
-                    continue;
-                int count = (int)read(_master, buffer, (IntPtr)buffer.Length);
-                if (count <= 0)
-                    continue;
                 _input.AddRange(buffer.Take(count));
                 Answer(_input);
-            }
+            });
+            File.Delete(PortLink);
+            File.CreateSymbolicLink(PortLink, _pty.SlavePath);
         }
 
         /// <summary>
@@ -119,17 +62,14 @@ namespace Stubs.Terminals
         {
             // A serial port opened by .NET is taken exclusively (TIOCEXCL); the flag is cleared so the
             // driver can open the port again for its next weighing (not needed for root).
-            ioctl(_slave, TIOCNXCL);
-            write(_master, reply, (IntPtr)reply.Length);
+            _pty.Release();
+            _pty.Write(reply);
         }
 
         public void Dispose()
         {
-            _stop = true;
-            Thread.Sleep(250);
+            _pty.Dispose();
             File.Delete(PortLink);
-            close(_slave);
-            close(_master);
         }
     }
 

@@ -10,9 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -35,42 +33,21 @@ namespace Stubs.Terminals
             public JObject Data;
         }
 
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly LoopbackListener _listener;
         private readonly List<Transaction> _journal = new List<Transaction>();
         private readonly Dictionary<int, string> _merchants;
         private ulong _rrn = 700000000000;
         private uint _invoice;
 
-        public int Port { get; }
+        public int Port => _listener.Port;
 
         public SmartOneTerminal(int port = 0, Dictionary<int, string> merchants = null)
         {
             _merchants = merchants ?? new Dictionary<int, string> { [1] = "Shop", [2] = "Cafe" };
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Port = port;
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            _ = Task.Run(AcceptLoop);
+            _listener = new LoopbackListener(port, Serve);
         }
 
         private static string TerminalIdOf(int merchant) => "S1" + merchant.ToString("D6");
-
-        private async Task AcceptLoop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(context));
-            }
-        }
 
         private void Serve(HttpListenerContext context)
         {
@@ -200,9 +177,6 @@ namespace Stubs.Terminals
 
         private static JObject Reply(string status, string message, JToken data) => new JObject { ["status"] = status, ["message"] = message, ["data"] = data };
 
-        public void Dispose()
-        {
-            _listener.Close();
-        }
+        public void Dispose() => _listener.Dispose();
     }
 }

@@ -10,11 +10,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -38,8 +34,7 @@ namespace Stubs.Terminals
         }
 
         private static readonly byte[] Stx = { 0x02, 0x66, 0x01 };
-        private readonly TcpListener _listener;
-        private readonly CancellationTokenSource _stop = new CancellationTokenSource();
+        private readonly LoopbackListener _listener;
         private readonly List<Transaction> _journal = new List<Transaction>();
         private readonly Dictionary<string, string> _merchants;
         private ulong _rrn = 500000000000;
@@ -51,52 +46,35 @@ namespace Stubs.Terminals
         private JObject _lastReport;
         private string _lastZReceipt;
 
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+        public int Port => _listener.Port;
         public string TerminalId { get; } = "SS" + Environment.ProcessId.ToString("D6");
 
         public SsiJsonTerminal(int port = 0, Dictionary<string, string> merchants = null)
         {
             _merchants = merchants ?? new Dictionary<string, string> { ["1"] = "Shop", ["2"] = "Cafe" };
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            _ = Task.Run(AcceptLoop);
+            _listener = new LoopbackListener(port, Serve);
         }
 
-        private async Task AcceptLoop()
+        private void Serve(Stream stream)
         {
-            while (!_stop.IsCancellationRequested)
+            try
             {
-                TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(_stop.Token); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        private void Serve(TcpClient client)
-        {
-            using (client)
-            using (NetworkStream stream = client.GetStream())
-            {
-                try
+                while (true)
                 {
-                    while (true)
-                    {
-                        var header = new byte[5];
-                        stream.ReadExactly(header);
-                        int length = header[3] << 8 | header[4];
-                        var body = new byte[length + 1];
-                        stream.ReadExactly(body);
-                        string reply = header.Take(3).SequenceEqual(Stx) && Lrc(body, length) == body[length]
-                            ? Answer(Encoding.UTF8.GetString(body, 0, length))
-                            : Error("E02", "Checksum error").ToString(Formatting.None);
-                        byte[] json = Encoding.UTF8.GetBytes(reply);
-                        stream.Write(Stx.Concat(new[] { (byte)(json.Length >> 8), (byte)json.Length }).Concat(json).Append(Lrc(json, json.Length)).ToArray());
-                    }
+                    var header = new byte[5];
+                    stream.ReadExactly(header);
+                    int length = header[3] << 8 | header[4];
+                    var body = new byte[length + 1];
+                    stream.ReadExactly(body);
+                    string reply = header.Take(3).SequenceEqual(Stx) && Lrc(body, length) == body[length]
+                        ? Answer(Encoding.UTF8.GetString(body, 0, length))
+                        : Error("E02", "Checksum error").ToString(Formatting.None);
+                    byte[] json = Encoding.UTF8.GetBytes(reply);
+                    stream.Write(Stx.Concat(new[] { (byte)(json.Length >> 8), (byte)json.Length }).Concat(json).Append(Lrc(json, json.Length)).ToArray());
                 }
-                catch (EndOfStreamException) { }
-                catch (IOException) { }
             }
+            catch (EndOfStreamException) { }
+            catch (IOException) { }
         }
 
         private static byte Lrc(byte[] bytes, int length) => bytes.Take(length).Aggregate((byte)0, (x, b) => (byte)(x ^ b));
@@ -252,10 +230,6 @@ namespace Stubs.Terminals
 
         private static string Minor(long amount) => amount.ToString(CultureInfo.InvariantCulture);
 
-        public void Dispose()
-        {
-            _stop.Cancel();
-            _listener.Stop();
-        }
+        public void Dispose() => _listener.Dispose();
     }
 }
