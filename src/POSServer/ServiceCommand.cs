@@ -40,7 +40,7 @@ namespace POSServer
         private static readonly object setupMapLock = new object();
         private static string setupMap;
         private static CommonClasses.TerminalsData.Terminals usbTerminals;
-        private static readonly Dictionary<string, POSInterfaceBase> drivers = new Dictionary<string, POSInterfaceBase>();
+        private static readonly Dictionary<string, (POSDeviceDTO device, POSInterfaceBase driver)> drivers = new Dictionary<string, (POSDeviceDTO, POSInterfaceBase)>();
         private static DataStorage.DataStorage storage;
 
         /// <summary>
@@ -317,9 +317,10 @@ namespace POSServer
                 return CreateDriver(device);
             lock (drivers)
             {
-                if (!drivers.TryGetValue(device.Id, out POSInterfaceBase driver))
-                    drivers[device.Id] = driver = CreateDriver(device);
-                return driver;
+                // A driver is kept for the configuration it was built from.
+                if (!drivers.TryGetValue(device.Id, out var cached) || cached.device != device)
+                    drivers[device.Id] = cached = (device, CreateDriver(device));
+                return cached.driver;
             }
         }
 
